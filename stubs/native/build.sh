@@ -1,0 +1,15 @@
+#!/bin/sh
+# Builds each folder's C sources into BIN/lib<folder>.so: the native libraries that the code's
+# DllImports load under Mono. Run by every project's build, one at a time (flock).
+set -e
+here=$(cd "$(dirname "$0")" && pwd)
+bin=$1
+mkdir -p "$bin"
+for d in "$here"/*/; do
+  n=$(basename "$d")
+  ls "$d"*.c >/dev/null 2>&1 || continue
+  out="$bin/lib$n.so"
+  if [ ! -e "$out" ] || [ -n "$(find "$d" -newer "$out" -name '*.[ch]')" ]; then
+    gcc -shared -fPIC -O2 -Wall -o "$out" "$d"*.c
+  fi
+done
