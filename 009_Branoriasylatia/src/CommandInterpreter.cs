@@ -127,7 +127,7 @@ namespace Branoria.sylatia {
                                 string tty,
                                 MtsimSetting mtsimSetting) {
             _context = new DebugContext(debugInfo, format) {
-                InterpreterType = miFlag ? InterpreterType.MI_MODE : InterpreterType.NON_MI_MODE,
+                InterpreterType = miFlag ? InterpreterType.MI_MODE : InterpreterType.CONSOLE_MODE,
                 ShowRegisters = showRegisters,
                 IdePid = idePid,
                 DebugPort = debugPort,

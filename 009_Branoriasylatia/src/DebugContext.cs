@@ -1816,7 +1816,7 @@ namespace Branoria.sylatia
             foreach (var die in params_)
             {
                 var param = VariableCreater.CreateVariable(currentFrame.Addr, die, die.Name, die.Name, currentFrame, null, 0);
-                if (param.RangeType != VariableRangeType.None)
+                if (param.RangeType != RangeType.INVALID)
                 {
                     builder.Append(param.GetStackInformation(showValues));
                     builder.Append(",");
@@ -1827,7 +1827,7 @@ namespace Branoria.sylatia
             foreach (var die in locals)
             {
                 var local = VariableCreater.CreateVariable(currentFrame.Addr, die, die.Name, die.Name, currentFrame, null, 0);
-                if (local.RangeType != VariableRangeType.None)
+                if (local.RangeType != RangeType.INVALID)
                 {
                     builder.Append(local.GetStackInformation(showValues));
                     builder.Append(",");

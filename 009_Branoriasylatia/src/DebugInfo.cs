@@ -1,4 +1,3 @@
-using Branoria.sylatia.table;
 using System;
 using System.Collections.Generic;
 

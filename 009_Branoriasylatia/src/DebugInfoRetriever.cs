@@ -656,7 +656,7 @@ namespace Branoria.sylatia
                         prevElem = elem;
                     }
 
-                    if (DebugLineFlag.endseq == (elem.Flag & DebugLineFlag.endseq))
+                    if (DebugLineFlag.end_sequence == (elem.Flag & DebugLineFlag.end_sequence))
                     {
                         gcAddrStart = false;
                         gcRangeStart = true;

@@ -148,6 +148,7 @@ namespace Branoria.sylatia
     /// </summary>
     public enum RangeType
     {
+        INVALID = -1,
         OutOfRange = 0,
         WithinRange,
     }

@@ -4,6 +4,14 @@ using System.Runtime.InteropServices;
 
 namespace Branoria.sylatia
 {
+    /// <summary>
+    /// Values of <code>MtsimSetting.Mode</code>: 0 is the simulator, 1 the board.
+    /// </summary>
+    public static class MtsimMode
+    {
+        public const int Mtsim = 0;
+    }
+
     public class MtsimSetting
     {
         /// <summary>
