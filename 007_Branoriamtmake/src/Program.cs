@@ -28,7 +28,7 @@ namespace Branoria.mtmake {
       // c_cpp_properties.json is looked up in the same directory as the settings file.
       CCppPropertiesEditor.UpdateEnv(Path.Combine(Path.GetDirectoryName(options.VscodeSettings), @"c_cpp_properties.json"), settings);
 
-      return Util.StartProcess(settings.GetNinjaPath(), string.Join(" ", options.ExtraOptions), isNinjaLog: true);
+      return Util.StartProcess(settings.GetNinjaPath(), string.Join(" ", options.ExtraOptions), showError: true);
     }
   }
 }
