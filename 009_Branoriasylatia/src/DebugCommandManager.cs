@@ -34,10 +34,10 @@ namespace Branoria.sylatia {
             _miCommands.Add(new ExecRunCommand());
             _miCommands.Add(new ExecContinueCommand());
             _miCommands.Add(new ExecInterruptCommand());
-            _miCommands.Add(new ExecNextCommand());
             _miCommands.Add(new ExecNextInstructionCommand());
-            _miCommands.Add(new ExecStepCommand());
+            _miCommands.Add(new ExecNextCommand());
             _miCommands.Add(new ExecStepInstructionCommand());
+            _miCommands.Add(new ExecStepCommand());
             _miCommands.Add(new ExecFinishCommand());
             _miCommands.Add(new ExecArgumentsCommand());
             _miCommands.Add(new DataDisassembleCommand());

@@ -2493,7 +2493,7 @@ namespace Branoria.sylatia
             var beginAddr = Convert.ToString(addr, 16);
             var endAddr = Convert.ToString(addr + size, 16);
             // beginAddr and endAddr are already hex strings, so the x8 format does not pad them.
-            ret.AppendFormat($"memory=[{{begin=\"0x0000{beginAddr:x8}\",offset=\"0x00000000\",end=\"0x0000{endAddr:x8}\",contents=\"");
+            ret.Append($"memory=[{{begin=\"0x0000{beginAddr:x8}\",offset=\"0x00000000\",end=\"0x0000{endAddr:x8}\",contents=\"");
 
 
             //数が多いとメモリの取得に時間がかかるので 一度取得してキャッシュする

@@ -9,11 +9,13 @@ namespace Branoria.sylatia {
         }
 
         public override void Execute(DebugContext context, int tokenNum, string command, CommandResponseQueue commandResponseQueue) {
-            // In console mode no response or status is queued, so a caller waiting on the queue
-            // would block.
+            // In console mode no response is queued, only the status the caller waits for.
             if (context.InterpreterType == InterpreterType.MI_MODE) {
                 commandResponseQueue.Add("&\"\\n\"");
                 AddDoneResponse(tokenNum, commandResponseQueue);
+            }
+            else {
+                commandResponseQueue.UpdateResponseStatus(CommandResponseQueue.ResponseStatus.Done);
             }
         }
     }

@@ -70,7 +70,7 @@ namespace Branoria.sylatia
             List<String> messages = new List<String>();
             foreach (ErrorMessage msg in ErrorMessages)
             {
-                messages.Add(String.Format("[E{0:4}] {1} in {2} line {3}", msg.ErrorType, msg.Message, msg.FileName, msg.LineNum));
+                messages.Add(String.Format("[E{0:D4}] {1} in {2} line {3}", (int)msg.ErrorType, msg.Message, msg.FileName, msg.LineNum));
             }
             return messages;
         }

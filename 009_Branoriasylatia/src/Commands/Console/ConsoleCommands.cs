@@ -84,6 +84,7 @@ namespace Branoria.sylatia.Commands.Console
         public override void Execute(DebugContext context, int tokenNum, string command,
             CommandResponseQueue commandResponseQueue)
         {
+            this.AddDoneResponse(tokenNum, commandResponseQueue);
         }
     }
 
@@ -179,6 +180,7 @@ namespace Branoria.sylatia.Commands.Console
                 var lines = File.ReadAllLines(frame.FullName);
                 commandResponseQueue.Add(lines[frame.Line - 1]);
             }
+            this.AddDoneResponse(tokenNum, commandResponseQueue);
         }
     }
 }

@@ -21,11 +21,15 @@ namespace Branoria.sylatia.Commands.Mi
         public override void Execute(DebugContext context, int tokenNum, string command,
             CommandResponseQueue commandResponseQueue)
         {
-            // Only "language" is answered; for any other setting no response is queued.
+            // Only "language" is answered; any other setting is reported as undefined.
             switch (this.BackReference[1])
             {
                 case "language":
                     this.AddDoneResponse(tokenNum, commandResponseQueue, "value=\"auto\"");
+                    break;
+                default:
+                    this.AddErrorResponse(tokenNum, commandResponseQueue,
+                        string.Format("Undefined show command \\\"{0}\\\".", this.BackReference[1]));
                     break;
             }
         }
@@ -141,8 +145,12 @@ namespace Branoria.sylatia.Commands.Mi
         {
             var firstArg = this.BackReference[1];
             var m = InterpreterExecArgRegex.Match(firstArg);
-            // If the argument is not in that form, nothing is queued and no response is sent.
-            if (m.Success)
+            // If the argument is not in that form, the usage is reported as the error.
+            if (!m.Success)
+            {
+                this.AddErrorResponse(tokenNum, commandResponseQueue, "-interpreter-exec: Usage: -interpreter-exec interp command");
+            }
+            else
             {
                 var mode = m.Groups[1].Value;
                 var cmd = m.Groups[2].Value;
@@ -447,14 +455,14 @@ namespace Branoria.sylatia.Commands.Mi
             await context.RunAsync(tokenNum, this.ResponseCallback, commandResponseQueue, 
                 context.GetNewExecCancellationToken()).ConfigureAwait(false);
 
-            // This one-time set-up runs after the first run finishes, once the target has stopped
-            // inside main.
+            // This one-time set-up runs after the first run finishes, normally with the target
+            // stopped inside main; if it stopped elsewhere, main's frame size counts as 0.
             if (!context.StartedFlag)
             {
                 context.StartedFlag = true;
                 uint pc = MtsimWrapper.MtsimGetPc();
                 uint spInitial = MtsimWrapper.MtsimGetExRegister(ExRegisterNum.ER2);
-                uint frameSize = context.DebugInfo.GetDebugFrame(pc, "main").GetFrameSize();
+                uint frameSize = context.DebugInfo.GetDebugFrame(pc, "main")?.GetFrameSize() ?? 0;
                 // The initial SP is ER2 plus main's frame size. For example, ER2 = 0x0F00 with a
                 // 0x10-byte frame gives 0x0F10.
                 context.SpInitialValue = spInitial + frameSize;

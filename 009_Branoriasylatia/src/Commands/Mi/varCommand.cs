@@ -86,9 +86,8 @@ namespace Branoria.sylatia.Commands.Mi
                 return;
             }
             
-            // The result string is placed after "done," as it is, so the context must return text
-            // already formatted as MI.
-            AddDoneResponse(tokenNum, commandResponseQueue, result);
+            // The context returns the plain value text, which is answered as the MI value field.
+            AddDoneResponse(tokenNum, commandResponseQueue, $"value=\"{result}\"");
         }
     }
 }
