@@ -94,7 +94,7 @@ namespace Branoria.MtProxy.Api {
             }
 
             public override uint GetApiId() {
-                return (uint)DownloaderApiId.WriteControl;
+                return (uint)DownloaderApiId.WriteControlCommand;
             }
         }
 
@@ -110,7 +110,7 @@ namespace Branoria.MtProxy.Api {
             }
 
             public override uint GetApiId() {
-                return (uint)DownloaderApiId.ReadControl;
+                return (uint)DownloaderApiId.ReadControlCommand;
             }
         }
 
@@ -252,7 +252,7 @@ namespace Branoria.MtProxy.Api {
             public StartSequenceHandlerForRapidScopeIf() {
                 _writeControlCommandPacketDirector = new CommandPacketDirector(new WriteControlNoDummyPacketBuilder());
                 _pollingCommandPacketDirector = new CommandPacketDirector(new InterruptPollingNoDummyCommandPacketBuilder());
-                _writeDummyDataCommandPacketDirector = new CommandPacketDirector(new WriteDummyDataPacketBuilder());
+                _writeDummyDataCommandPacketDirector = new CommandPacketDirector(new Branoria.RapidScope.FpgaCom.WriteDummyDataPacketBuilder());
             }
 
             CommandPacketDirector _writeControlCommandPacketDirector;
@@ -532,7 +532,7 @@ namespace Branoria.MtProxy.Api {
             }
 
             public override uint GetApiId() {
-                return (uint)DownloaderApiId.WriteControl;
+                return (uint)DownloaderApiId.WriteControlCommand;
             }
         }
 

@@ -148,6 +148,9 @@ namespace Branoria.MtProxy.Api
         }
     }
 
+#if DOWNLOADER_OWN_DUMMY_BUILDER
+        // Left out of the build: the library (Branoria.RapidScope.FpgaCom) builds the same packet
+        // (Active2 = 0x3906, Write = NODATA) for its own callers, and the downloader uses that copy.
         /// <summary>
         /// ダミーデータパケットビルダー
         /// </summary>
@@ -198,6 +201,7 @@ namespace Branoria.MtProxy.Api
             packet.BatchCommands = batchCommands.ToArray();
         }
     }
+#endif
 
     /// <summary>
     /// Control Register読み出しパケットビルダー

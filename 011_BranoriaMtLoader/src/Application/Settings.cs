@@ -159,7 +159,8 @@ namespace Branoria.MtLoader.Application
                 MemoryProtocol = new MemoryProtocol();
                 foreach (var item in arg.Named)
                 {
-                    MemoryProtocol.Parameters.Add(item.Key, new MemoryParameter(item.Key, item.Value));
+                    // As with a settings file, a bare flag such as "--no-verify" turns a switch on.
+                    MemoryProtocol.Parameters.Add(item.Key, new MemoryParameter(item.Key, string.IsNullOrEmpty(item.Value) ? "1" : item.Value));
                 }
             }
         }
