@@ -443,7 +443,7 @@ namespace Branoria.RapidScope.FpgaCom
 
                     // The USB IN transfer size is made large enough for one full receive batch of
                     // NumPacketReceive packets.
-                    _ftdi.InTransferSize(DataPacket.RequiredBufferSize * FpgaSettings.Instance.NumPacketReceive);
+                    _ftdi.InTransferSize((uint)(DataPacket.RequiredBufferSize * FpgaSettings.Instance.NumPacketReceive));
 
                     _ftdi.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_RTS_CTS, 0, 0);
 

@@ -4,7 +4,7 @@ namespace Branoria.RapidScope.FpgaCom
     /// 各種エラー識別用のビットテーブルを規定する.
     /// <br>Function DLL内部で使用する.</br>
     /// </summary>
-    public enum DebugInterfaceErrorFlag : int
+    public enum UsbDebugInterfaceErrorFlag : int
     {
         /// <summary>正常.</summary>
         NoError = 0x00,
@@ -47,7 +47,7 @@ namespace Branoria.RapidScope.FpgaCom
         VerifyError = 0x05,
         OperationError = 0x06,
         /// <summary>
-        /// Codes 0x12 to 0x16 have the same numbers as in DebugInterfaceErrorFlag, so a cast keeps
+        /// Codes 0x12 to 0x16 have the same numbers as in UsbDebugInterfaceErrorFlag, so a cast keeps
         /// them.
         /// </summary>
         CommandCycleWaitOver200 = 0x12,
@@ -60,7 +60,7 @@ namespace Branoria.RapidScope.FpgaCom
         /// </summary>
         DataPollingTimeout = 0x18,
         /// <summary>
-        /// The 256us timeouts are 0x20 and 0x21 here but 0x26 and 0x27 in DebugInterfaceErrorFlag,
+        /// The 256us timeouts are 0x20 and 0x21 here but 0x26 and 0x27 in UsbDebugInterfaceErrorFlag,
         /// so a plain cast between the two enums does not carry these values across.
         /// </summary>
         CommandCycleWaitOver256 = 0x20,
