@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
+using Branoria.MtProxy.Settings;
 using Branoria.RapidScope.FpgaCom;
 using Branoria.RapidScope.Plugin;
 
@@ -109,8 +110,8 @@ namespace Branoria.MtProxy.Server
 		/// </summary>
 		public void StartDataReceive()
 		{
-			// The fixed listening port on all interfaces.
-			int port = 22222;
+			// The listening port from the settings, on all interfaces.
+			int port = MtProxySettings.Instance.PortNum;
 
 			this._commandServer = new MtProxyServer(new IPEndPoint(IPAddress.Any, port), this._interfaceController);
 
