@@ -12,9 +12,8 @@ namespace Branoria.sylatia
         private readonly List<IDwarfOperation> _operationClasses = new List<IDwarfOperation>();
 
         /// <summary>
-        /// Matching is by class name prefix and the first match wins, so order matters: reg must
-        /// come before the ones whose names start with it, and plus, shr and the other shorter
-        /// names that prefix a longer one can shadow it.
+        /// Matching is by class name prefix and the first match wins, so order matters: a name
+        /// that is the prefix of a longer one (plus of plus_uconst, shr of shra) comes after it.
         /// </summary>
         private DwarfOperationManager()
         {
@@ -37,11 +36,11 @@ namespace Branoria.sylatia
             _operationClasses.Add(new DW_OP_neg());
             _operationClasses.Add(new DW_OP_not());
             _operationClasses.Add(new DW_OP_or());
-            _operationClasses.Add(new DW_OP_plus());
             _operationClasses.Add(new DW_OP_plus_uconst());
+            _operationClasses.Add(new DW_OP_plus());
             _operationClasses.Add(new DW_OP_shl());
-            _operationClasses.Add(new DW_OP_shr());
             _operationClasses.Add(new DW_OP_shra());
+            _operationClasses.Add(new DW_OP_shr());
             _operationClasses.Add(new DW_OP_xor());
             _operationClasses.Add(new DW_OP_eq());
             _operationClasses.Add(new DW_OP_ge());

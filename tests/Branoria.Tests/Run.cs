@@ -56,4 +56,67 @@ namespace Branoria.Tests
 
         public override string ToString() => $"exit {ExitCode}\n{Out}\n{Err}";
     }
+
+    /// <summary>A program from bin/ driven line by line on stdin, as a front end drives it.</summary>
+    public class Session : IDisposable
+    {
+        readonly Process p;
+        readonly System.Collections.Concurrent.BlockingCollection<string> lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        public readonly StringBuilder Log = new StringBuilder();
+
+        public Session(string exe, string args, string dir)
+        {
+            var psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Run.Bin, exe) + "\" " + args)
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (Log) Log.AppendLine("stderr: " + e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+        }
+
+        /// <summary>Output lines up to and including the first that matches PATTERN.</summary>
+        public string WaitFor(string pattern, int timeoutMs = 30000)
+        {
+            var text = new StringBuilder();
+            var end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (lines.TryTake(out var line, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                text.AppendLine(line);
+                lock (Log) Log.AppendLine(line);
+                if (System.Text.RegularExpressions.Regex.IsMatch(line, pattern)) return text.ToString();
+            }
+            throw new TimeoutException("waiting for " + pattern + "\n" + Log);
+        }
+
+        /// <summary>Sends LINE, then returns the output up to the line matching UNTIL.</summary>
+        public string Send(string line, string until)
+        {
+            lock (Log) Log.AppendLine("> " + line);
+            p.StandardInput.WriteLine(line);
+            p.StandardInput.Flush();
+            return WaitFor(until);
+        }
+
+        /// <summary>Closes stdin and waits for the end; returns the exit code.</summary>
+        public int Close(int timeoutMs = 30000)
+        {
+            p.StandardInput.Close();
+            if (!p.WaitForExit(timeoutMs)) { p.Kill(); throw new TimeoutException(Log.ToString()); }
+            p.WaitForExit();
+            return p.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (!p.HasExited) p.Kill();
+        }
+    }
 }
