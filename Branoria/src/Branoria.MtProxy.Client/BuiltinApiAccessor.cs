@@ -14,10 +14,10 @@ namespace Branoria.MtProxy.Client
     public class BuiltinApiAccessor : ApiAccessorBase
     {
         #region Constants
-        // Values written to the CPU control register: hold in reset, hold at a break, release both.
+        // Commands written to the CPU control register: reset the CPU, break, resume.
         private const uint ControlReset = 0x01;
         private const uint ControlBreak = 0x02;
-        private const uint ControlContinue = 0x00;
+        private const uint ControlContinue = 0x04;
         #endregion
 
         #region Special API

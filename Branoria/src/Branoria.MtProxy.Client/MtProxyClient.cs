@@ -170,7 +170,8 @@ namespace Branoria.MtProxy.Client
             }
             catch (Exception e)
             {
-                if (!_disposed)
+                // At the end of the process the read is aborted with this thread: no report then.
+                if (!_disposed && !Environment.HasShutdownStarted)
                 {
                     ReportError(ErrorCode.ConnectionFailed, string.Format("Lost the connection to MtProxy at {0}:{1}: {2}", Address, PortNum, e.Message));
                 }
