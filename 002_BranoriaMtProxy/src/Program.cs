@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -15,6 +16,7 @@ namespace Branoria.MtProxy
     static class Program
     {
         private static Mutex _mutex;
+        private static FileStream _lockFile;
 
         private static string _usbDeviceDescription = null;
         private static bool _respawnAsAnother = false;
@@ -88,6 +90,20 @@ namespace Branoria.MtProxy
                 // An abandoned mutex from a crashed instance still grants ownership, so startup
                 // proceeds.
                 _hasHandle = true;
+            }
+
+            // Mono's named mutex does not reach other processes; a lock on a file beside the
+            // user's settings does, and ends with the process.
+            var lockFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            Directory.CreateDirectory(lockFolder);
+            _lockFile = new FileStream(Path.Combine(lockFolder, "MtProxy.lock"), FileMode.OpenOrCreate);
+            try
+            {
+                _lockFile.Lock(0, 1);
+            }
+            catch (IOException)
+            {
+                _hasHandle = false;
             }
 
             return !_hasHandle;

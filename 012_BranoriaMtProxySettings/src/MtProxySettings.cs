@@ -1,3 +1,4 @@
+using System.Net;
 using Branoria.RapidScope.Settings;
 
 namespace Branoria.MtProxy.Settings
@@ -29,7 +30,7 @@ namespace Branoria.MtProxy.Settings
 
     public bool IsAllowedAddress(string address)
     {
-      return false;
+      return AccessAllowList.Contains(IPAddress.Parse(address));
     }
 
     public override void SaveSettings(string settingFilePath)

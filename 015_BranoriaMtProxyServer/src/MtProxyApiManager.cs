@@ -311,7 +311,7 @@ namespace Branoria.MtProxy.Server
                 });
                 return retval;
             }
-            return null;
+            return interfaceController.QueryInitCompleted(args);
         }
 
         protected SpecialResultQueue WriteLog(IArgStream args)
