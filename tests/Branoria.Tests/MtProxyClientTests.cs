@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using Branoria.MtProxy.Client;
 using Branoria.MtProxy.Common;
 using Branoria.RapidScope.Plugin;
@@ -152,6 +153,18 @@ namespace Branoria.Tests
                 var response = session.Response(BuiltinSpecialApiId.GET_INTERFACE_TYPE);
                 Assert.Equal(InterfaceType.UsbDebugIf, (InterfaceType)response.Data);
                 Assert.Equal(Me, response.Receivers);
+            }
+        }
+
+        [Fact]
+        public void QueryInitCompleteRaisesInitCompleted()
+        {
+            using (var session = new Session(_server.Port))
+            {
+                var completed = new ManualResetEventSlim();
+                session.Client.InitCompleted += () => completed.Set();
+                session.Api.QueryInitCompleted();
+                Assert.True(completed.Wait(10000));
             }
         }
 

@@ -140,10 +140,12 @@ namespace Branoria.MtProxy.Client
 
         private void ReceiveErrorReports()
         {
+            bool connected = false;
             try
             {
                 _errorReportClient = new TcpClient();
                 _errorReportClient.Connect(Address, PortNum);
+                connected = true;
                 var stream = _errorReportClient.GetStream();
                 var request = new byte[12];
                 NetworkByteOrderBitConverter.UInt32ToByte((uint)ApiType.StreamApi, request, 0);
@@ -173,7 +175,8 @@ namespace Branoria.MtProxy.Client
                 // At the end of the process the read is aborted with this thread: no report then.
                 if (!_disposed && !Environment.HasShutdownStarted)
                 {
-                    ReportError(ErrorCode.ConnectionFailed, string.Format("Lost the connection to MtProxy at {0}:{1}: {2}", Address, PortNum, e.Message));
+                    ReportError(ErrorCode.ConnectionFailed, string.Format("{0} MtProxy at {1}:{2}: {3}",
+                        connected ? "Lost the connection to" : "Cannot reach", Address, PortNum, e.Message));
                 }
             }
         }
