@@ -231,7 +231,7 @@ namespace Branoria.RapidScope.Lsi
             // Searches each PATH directory in order and returns the first exact file-name match,
             // with '/' separators. It returns null when nothing is found. Every entry of each
             // directory is listed.
-            foreach (var path in Environment.GetEnvironmentVariable("PATH").Split(';')) {
+            foreach (var path in Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator)) {
                 if (Directory.Exists(path)) {
                     //pathが有効なら対象のファイルがあるか
                     var m =
@@ -939,7 +939,7 @@ namespace Branoria.RapidScope.Lsi
                 _builtinApiAccessor.DumpMemory(Node.CommonApi, Node.CommonApi, System.Convert.ToUInt32(dumpStartAddressTextBox.Text, 16), System.Convert.ToUInt32(dumpEndAddressTextBox.Text, 16), dumpFileDialog.FileName);
                 _builtinApiAccessor.QueryInitCompleted();
 
-                var response = WaitForSingleApiResponse(BuiltinSingleApiId.LOAD_PROGRAM_SRAM, 1000 * 1000).Result;
+                var response = WaitForSingleApiResponse(BuiltinSingleApiId.DUMP_MEMORY, 1000 * 1000).Result;
                 if (response != null) {
                     MessageBox.Show(new System.Windows.Forms.Form() { TopMost = true
                     }, "Dump Finished", "Memory Dump", MessageBoxButtons.OK);

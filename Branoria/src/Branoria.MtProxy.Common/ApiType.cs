@@ -32,7 +32,8 @@ namespace Branoria.MtProxy.Common
         DebugIfError = 5,
         ConnectionFailed = 6,
         RequestTimeout = 7,
-        DataCommunicationError = 8,
+        /// <summary>The checker's name for a failed connection to MtProxy.</summary>
+        DataCommunicationError = ConnectionFailed,
         DebugBoardCommunicationError = 9,
         DebugBoardCommunicationReadError = 10,
         DebugBoardCommunicationTimeoutError = 11,
