@@ -2307,7 +2307,8 @@ namespace Branoria.sylatia
             // throws.
             var opcodeNum = ((int)endAddress - (int)startAddress) / Constants.OpcodeSize;
             uint address = startAddress;
-            var disasmData = new char[opcodeNum, DISASM_LINE_LENGTH];
+            // One byte a character, as the library writes them (Mono copies no char[,] back).
+            var disasmData = new byte[opcodeNum, DISASM_LINE_LENGTH];
             var builder = new StringBuilder();
             var bufferAscii = new StringBuilder();
             var buffer = new StringBuilder();
@@ -2332,7 +2333,7 @@ namespace Branoria.sylatia
                         {
                             break;
                         }
-                        buffer.Append(disasmData[opcodeIndex, asciiIndex]);
+                        buffer.Append((char)disasmData[opcodeIndex, asciiIndex]);
                     }
                     builder.Append($"inst=\"{buffer.ToString()}\"}},");
                     buffer.Clear();
@@ -2341,7 +2342,7 @@ namespace Branoria.sylatia
                 {
                     for (int opcodeAsciiIndex = 0; opcodeAsciiIndex < DISASM_OPCODE_LENGTH; opcodeAsciiIndex++)
                     {
-                        bufferAscii.Append(disasmData[opcodeIndex, opcodeAsciiIndex]);
+                        bufferAscii.Append((char)disasmData[opcodeIndex, opcodeAsciiIndex]);
                     }
                     builder.Append($"opcodes=\"{bufferAscii.ToString()}\",");
                     bufferAscii.Clear();
@@ -2353,7 +2354,7 @@ namespace Branoria.sylatia
                         {
                             break;
                         }
-                        buffer.Append(disasmData[opcodeIndex, asciiIndex]);
+                        buffer.Append((char)disasmData[opcodeIndex, asciiIndex]);
                     }
                     builder.Append($"inst=\"{buffer.ToString()}\"}},");
                     buffer.Clear();
@@ -2632,9 +2633,9 @@ namespace Branoria.sylatia
             }
             else
             {
-                // Register numbers above 15 are dropped. Numbering in the reply restarts at 0 for
-                // the requested registers.
-                registers = regNumbers.Where(regNumber => regNumber <= 15)
+                // Register numbers past the 15 display registers (0 to 14) are dropped. Numbering
+                // in the reply restarts at 0 for the requested registers.
+                registers = regNumbers.Where(regNumber => regNumber < _displayRegisters.Length)
                                       .Select(regNumber => _displayRegisters[regNumber])
                                       .ToArray();
             }

@@ -224,7 +224,7 @@ namespace Branoria.sylatia
 
         [DllImport("mtsim-dll.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MtsimDisassemble")]
         public static extern int MtsimDisasmmble(uint startAddress, uint endAddress, int mode,
-                                                 [In, Out] char[,] buf, int numLines);
+                                                 [In, Out] byte[,] buf, int numLines);
 
         [DllImport("mtsim-dll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int MtsimInterrupt(int irqNum);
