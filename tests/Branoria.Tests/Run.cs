@@ -114,6 +114,9 @@ namespace Branoria.Tests
             return p.ExitCode;
         }
 
+        /// <summary>Waits for the program to end by itself (stdin stays open).</summary>
+        public bool WaitForExit(int timeoutMs) => p.WaitForExit(timeoutMs);
+
         public void Dispose()
         {
             if (!p.HasExited) p.Kill();

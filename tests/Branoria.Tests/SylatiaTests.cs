@@ -11,6 +11,192 @@ namespace Branoria.Tests
     /// <summary>sylatia run from bin/ on a program that mtcc builds, then the rules its jobs rest on.</summary>
     public class SylatiaTests
     {
+        const string ProgC = "struct point { int x; int y; };\nint g = 5;\nstruct point pt = { 1, 2 };\n\nint add(int a, int b)\n{\n    int r = a + b;\n    return r;\n}\n\n"
+            + "int main(void)\n{\n    int s = 0;\n    int *p = &g;\n    for (int i = 0; i < 3; i++) {\n        s = add(s, i);\n    }\n    *p = s;\n    pt.x = s;\n    return 0;\n}\n";
+
+        /// <summary>prog.c built once with debug information into prog.elf and the flat image prog.</summary>
+        static readonly Lazy<string> Prog = new Lazy<string>(() =>
+        {
+            var dir = Run.NewDir();
+            File.WriteAllText(Path.Combine(dir, "prog.c"), ProgC);
+            var r = Run.Program("mtcc.exe", "-g -O0 prog.c -o prog", dir);
+            Assert.True(r.ExitCode == 0, r.ToString());
+            return dir;
+        });
+
+        /// <summary>An MI session; each command carries a token and waits for its result (or its stop).</summary>
+        class Mi : IDisposable
+        {
+            public readonly Session S;
+            int token;
+            public Mi(string args) { S = new Session("sylatia.exe", "--interpreter=mi " + args, Prog.Value); S.WaitFor(@"^\(gdb\)"); }
+            public string Cmd(string c) { token++; return S.Send(token + c, "^" + token + @"\^"); }
+            public string Exec(string c) { token++; return S.Send(token + c, @"^\*stopped"); }
+            public void Dispose() => S.Dispose();
+        }
+
+        static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void MiSessionRunsStepsAndInspectsTheProgram()
+        {
+            using (var mi = new Mi("--sim-mode=true --debug-port=0"))
+            {
+                Assert.Contains("^done", mi.Cmd("-file-exec-and-symbols prog.elf"));
+                Assert.Contains("func=\"add\",file=\"prog.c\"", mi.Cmd("-break-insert add"));
+                Assert.Contains("line=\"16\"", mi.Cmd("-break-insert prog.c:16"));
+                Assert.Contains("^error,msg=\"No line 4 in file", mi.Cmd("-break-insert prog.c:4"));
+                Assert.Contains("reason=\"breakpoint-hit\",disp=\"keep\",bkptno=\"1\",frame={addr=\"0x00000020\",func=\"add\"", mi.Exec("-exec-run"));
+                Assert.Contains("func=\"add@", mi.Cmd("-stack-list-frames"));
+                Assert.Matches("name=\"a\".*name=\"b\".*name=\"r\"", mi.Cmd("-stack-list-variables 1"));
+                Assert.Contains("bkptno=\"2\"", mi.Exec("-exec-finish"));
+                Assert.Contains("reason=\"end-stepping-range\",frame={addr=", mi.Exec("-exec-next"));
+                Assert.Contains("func=\"main@", mi.Exec("-exec-step"));
+                var at = mi.Exec("-exec-next-instruction");
+                var pc = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(at, "addr=\"0x([0-9a-f]+)\"").Groups[1].Value, 16);
+                Assert.Contains($"addr=\"0x{pc + 2:x8}\"", mi.Exec("-exec-step-instruction"));
+                Assert.Contains("^done", mi.Cmd("-exec-interrupt"));
+
+                Assert.Contains("value=\"0x0005 (5)\",type=\"int\"", mi.Cmd("-var-create - * g"));
+                Assert.Contains("^done,value=\"7\"", mi.Cmd("-var-assign var1 \"7\""));
+                Assert.Contains("^done,value=\"0x0007 (7)\"", mi.Cmd("-var-evaluate-expression var1"));
+                Assert.Contains("numchild=\"2\"", mi.Cmd("-var-create - * pt"));
+                Assert.Matches("exp=\"x\".*value=\"0x0001 \\(1\\)\".*exp=\"y\".*value=\"0x0002 \\(2\\)\"", mi.Cmd("-var-list-children --all-values \"var2\" 0 2"));
+                Assert.Contains("type=\"int\"", mi.Cmd("-var-create - * s"));
+                Assert.Contains("numchild=\"1\",value=\"0x", mi.Cmd("-var-create - * p"));
+                Assert.Contains("exp=\"*p\"", mi.Cmd("-var-list-children --all-values \"var4\" 0 1"));
+
+                Assert.Contains("register-names=[\"pc\",\"sp\",\"flag\",\"r4\"", mi.Cmd("-data-list-register-names"));
+                Assert.Contains($"{{number=\"0\",value=\"0x{pc + 2:x8}", mi.Cmd("-data-list-register-values x 0 1"));
+                Assert.Contains("contents=\"0700\"", mi.Cmd("-data-read-memory-bytes 0x8000 2"));
+                Assert.Contains("^done", mi.Cmd("-data-write-memory 0x8002 1 9"));
+                Assert.Contains("data=[\"0x09\"]", mi.Cmd("-data-read-memory 0x8002 x 1 1 1"));
+                Assert.Contains("{address=\"0x0020\",func-name=\"add\",offset=\"0\",inst=\"", mi.Cmd("-data-disassemble -s 0x20 -e 0x24 -- 0"));
+                Assert.Contains("^error,msg=\"Undefined MI command: nosuch\"", mi.Cmd("-nosuch"));
+                Assert.Contains("^error,msg=\"Undefined show command", mi.Cmd("-gdb-show foo"));
+                Assert.Contains("(currently little endian)", mi.Cmd("-interpreter-exec console \"show endian\""));
+                Assert.Contains("^error,msg=\"-interpreter-exec: Usage", mi.Cmd("-interpreter-exec console"));
+
+                mi.Cmd("-break-delete 1");
+                mi.Cmd("-break-delete 2");
+                Assert.Contains("*stopped,reason=\"exited\",exit-code=\"0\"", mi.Exec("-exec-continue"));
+                Assert.Contains("^exit", mi.Cmd("-gdb-exit"));
+                Assert.Equal(0, mi.S.Close());
+            }
+        }
+
+        [Fact]
+        public void ConsoleInterpreterAnswersEveryCommand()
+        {
+            var r = Run.Program("sylatia.exe", "--debug-file=prog.elf --bin-file=prog --sim-mode=true --debug-port=0", Prog.Value,
+                "\np\nset foo bar\nshow endian\nshow configuration\ninfo frame\np/x (char)-1\nbogus\nkill\n");
+            Assert.Contains("Flag: 0 PC: 0x0000, SP:0x8fff", r.Out);
+            Assert.Contains("=cmd-param-changed,param=\"foo\",value=\"bar\"", r.Out);
+            Assert.Contains("(currently little endian)", r.Out);
+            Assert.Contains("^error,msg=\"Undefined show command: \\\"configuration\\\"", r.Out);
+            Assert.Contains("~\"$1 = 0xff\\n\"", r.Out);
+            Assert.Contains("^error,msg=\"Undefined command: \\\"bogus\\\".\"", r.Out);
+            Assert.Contains("=thread-group-exited,id=\"i1\"", r.Out);
+            Assert.Equal(6, r.Out.Split('\n').Count(l => l.Contains("^done")));
+            Assert.Contains("^done", Run.Program("sylatia.exe", "--debug-port=0", Prog.Value, "quit\n").Out);
+        }
+
+        [Fact]
+        public void CommandFileVersionAndUsage()
+        {
+            File.WriteAllText(Path.Combine(Prog.Value, "cmds.gdb"), "-file-exec-and-symbols prog.elf\n-break-insert main\n");
+            var r = Run.Program("sylatia.exe", "--interpreter=mi --sim-mode=true --debug-port=0 -x cmds.gdb", Prog.Value, "-gdb-exit\n");
+            Assert.Matches("-break-insert main\n\\^done,bkpt=\\{number=\"1\".*func=\"main\"", r.Out.Replace("\r", ""));
+            Assert.Contains("^exit", r.Out);
+
+            r = Run.Program("sylatia.exe", "-v", Prog.Value);
+            Assert.StartsWith("GNU gdb (GDB) 7.6.1\nsylatia Version ", r.Out);
+
+            r = Run.Program("sylatia.exe", "--help", Prog.Value);
+            Assert.StartsWith("Unknown option: --help", r.Out);
+            Assert.Contains("--debug-file=VALUE", r.Out);
+
+            var dir = Run.NewDir();
+            File.WriteAllText(Path.Combine(dir, "gone.c"), "int main(void) { return 0; }\n");
+            Assert.Equal(0, Run.Program("mtcc.exe", "-g gone.c -o gone", dir).ExitCode);
+            File.Delete(Path.Combine(dir, "gone.c"));
+            r = Run.Program("sylatia.exe", "--debug-file=gone.elf --debug-port=0", dir);
+            Assert.Contains($"[E0002] Debug file not found in {dir}/gone.c line 0", r.Out);
+            Assert.Equal(255, r.ExitCode);
+        }
+
+        [Fact]
+        public void DebugPortAnswersMiCommandsFromTcpClients()
+        {
+            var port = FreePort();
+            using (var mi = new Mi($"--sim-mode=true --debug-port={port}"))
+            {
+                mi.Cmd("-file-exec-and-symbols prog.elf");
+                string Ask(string command)
+                {
+                    using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                    {
+                        var stream = client.GetStream();
+                        var bytes = System.Text.Encoding.UTF8.GetBytes(command + "\n");
+                        stream.Write(bytes, 0, bytes.Length);
+                        return new StreamReader(stream).ReadToEnd();
+                    }
+                }
+                Assert.Equal("^done,memory=[{begin=\"0x00008000\",offset=\"0x00000000\",end=\"0x00008002\",contents=\"0500\"}]", Ask("-data-read-memory-bytes 0x8000 2"));
+                Assert.Equal("^done", Ask("-data-write-memory 0x8000 1 0x07"));
+                Assert.Contains("data=[\"0x07\"]", Ask("-data-read-memory 0x8000 x 1 1 1"));
+                Assert.Equal("^done,clock-speed=\"0\"", Ask("-environment-get-debugif-clock"));
+                mi.Cmd("-gdb-exit");
+            }
+        }
+
+        [Fact]
+        public void BoardModeRunsWhileMtProxyListensAndQuitsWithout()
+        {
+            var port = FreePort();
+            using (var mi = new Mi($"--sim-mode=false --mtproxy-port={port} --debug-port=0"))
+                Assert.Contains("^error,msg=\"Couldn't connect to debug server. Debug start failed.\"", mi.Cmd("-file-exec-and-symbols prog.elf"));
+
+            var proxy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            proxy.Start();
+            System.Threading.Tasks.Task.Run(() => { try { while (true) proxy.AcceptTcpClient().Close(); } catch (Exception) { } });
+            using (var mi = new Mi($"--sim-mode=false --mtproxy-port={port} --debug-port=0 --debug-clock=400kHz"))
+            {
+                Assert.Contains("^done", mi.Cmd("-file-exec-and-symbols prog.elf"));
+                Assert.Contains("clock-speed=\"400000\"", mi.Cmd("-environment-get-debugif-clock"));
+                Assert.Contains("bkptno=\"1\"", mi.Cmd("-break-insert main") + mi.Exec("-exec-run"));
+                proxy.Stop();
+                Assert.True(mi.S.WaitForExit(10000), mi.S.Log.ToString());
+            }
+        }
+
+        [Fact]
+        public void BreakpointsKeepTheirNumbersAcrossDeletesAndReruns()
+        {
+            using (var mi = new Mi("--sim-mode=true --debug-port=0"))
+            {
+                mi.Cmd("-file-exec-and-symbols prog.elf");
+                mi.Cmd("-break-insert prog.c:14");
+                mi.Cmd("-break-insert prog.c:16");
+                mi.Cmd("-break-insert prog.c:19");
+                mi.Cmd("-break-delete 1");
+                Assert.Contains("bkptno=\"2\",frame={addr=\"0x000000a2\",func=\"main\",args=[],file=\"prog.c\"", mi.Exec("-exec-run"));
+                Assert.Contains("times=\"1\",original-location=\"prog.c:19\"", mi.Exec("-exec-continue"));
+                Assert.Contains("No breakpoint number  1.", mi.Cmd("-break-delete 1"));
+                mi.Cmd("-break-delete 3");
+                Assert.Contains("reason=\"end-stepping-range\"", mi.Exec("-exec-next"));
+                Assert.Contains("reason=\"exited\"", mi.Exec("-exec-continue"));
+                mi.Cmd("-gdb-exit");
+            }
+        }
+
         /// <summary>Opens the parser's steps on a dump, as the debugger reads llvm-dwarfdump's output.</summary>
         class Retriever : DebugInfoRetriever
         {
