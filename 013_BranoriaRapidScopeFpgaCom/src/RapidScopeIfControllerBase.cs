@@ -286,12 +286,19 @@ namespace Branoria.RapidScope.FpgaCom
                     _fatalError = true;
                     looping = false;
                 }
+                catch (RequestIdMismatchException exception)
+                {
+                    ErrorReporter.AddErrorReport(2, exception.Message);
+                    Logger.Fatal(exception.Message);
+                    _fatalError = true;
+                    looping = false;
+                }
             }
         }
 
         private void CommunicationLoopCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Exceptions of the two kinds caught in CommunicationLoop end the loop normally and
+            // Exceptions of the three kinds caught in CommunicationLoop end the loop normally and
             // give a null Error. Only other unhandled exceptions reach the code below.
             if (e.Error == null) return;
 
@@ -967,7 +974,7 @@ namespace Branoria.RapidScope.FpgaCom
                     {
                         throw new FTDI.FT_EXCEPTION("failed to read data");
                     }
-                    packetDataInByte.AddRange(_rxBuffer);
+                    packetDataInByte.AddRange(new ArraySegment<byte>(_rxBuffer, 0, (int)bytesRead));
 
                     // move to the packet first header
                     if (packetDataInByte[0] != 0x02)
@@ -994,7 +1001,7 @@ namespace Branoria.RapidScope.FpgaCom
                         {
                             throw new FTDI.FT_EXCEPTION("failed to read data");
                         }
-                        packetDataInByte.AddRange(_rxBuffer);
+                        packetDataInByte.AddRange(new ArraySegment<byte>(_rxBuffer, 0, (int)bytesRead));
                         packetDataInByte.RemoveRange(0, (int)batchSize);
                     }
                 }
@@ -1114,8 +1121,7 @@ namespace Branoria.RapidScope.FpgaCom
                     else
                     {
                         // Any id other than the awaited one or the previous one means request and
-                        // response are out of step. This breaks CommunicationLoop only if the
-                        // exception is handled there.
+                        // response are out of step. This breaks CommunicationLoop, which reports it.
                         throw new RequestIdMismatchException(string.Format(@"RequestId sent:{0}, but received:{1}", responseId, receivedId));
                     }
                 }

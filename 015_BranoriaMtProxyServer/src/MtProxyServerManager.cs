@@ -154,13 +154,20 @@ namespace Branoria.MtProxy.Server
 
 		private IInterfaceController CreateInterfaceController()
 		{
-			// USB無償デバッグ経由による通信IF用.
-			IInterfaceController controller = new UsbDebugIfController();
-			if (controller.CanConnect() == true)
+			// USB無償デバッグ経由による通信IF用. Without its driver library the FPGA board is tried.
+			IInterfaceController controller;
+			try
 			{
-				return controller;
+				controller = new UsbDebugIfController();
+				if (controller.CanConnect() == true)
+				{
+					return controller;
+				}
+				controller.Dispose();
 			}
-			controller.Dispose();
+			catch (DllNotFoundException)
+			{
+			}
 
 			// USB評価キット経由による通信IF用.
 			controller = new RapidScopeIfController();

@@ -3,9 +3,8 @@
 // and the stream of 510-byte frames it sends back.
 //
 // Command packets (CommandPacket.ToBinary): 0x02, length (2), command type (2), request id (2),
-// code type, cycles, loop control, program update, number of batch commands (low 8 bits; the
-// length gives the whole count), then each batch command as Command1, Command2, Addr (2),
-// Data (4), and 0x1A; multi-byte fields little-endian.
+// code type, cycles, loop control, program update, number of batch commands (2), then each batch
+// command as Command1, Command2, Addr (2), Data (4), and 0x1A; multi-byte fields little-endian.
 // A packet whose command type has the main loop bit (0x0200) is the main loop's program: it
 // replaces the sampling channels. Any other packet runs its batch commands at once:
 // - 0x01 resets the FPGA (request ids, responses, sampling and divider back to their start);
@@ -147,7 +146,7 @@ namespace FTD2XX_NET
                 while (offset + CommandHeaderSize < count)
                 {
                     var size = data[offset + 1] | data[offset + 2] << 8;
-                    if (data[offset] != 0x02 || size <= CommandHeaderSize || (size - CommandHeaderSize - 1) % BatchCommandSize != 0
+                    if (data[offset] != 0x02 || size != CommandHeaderSize + BatchCommandSize * (data[offset + 11] | data[offset + 12] << 8) + 1
                         || offset + size > count || data[offset + size - 1] != 0x1A)
                     {
                         break;
@@ -180,7 +179,7 @@ namespace FTD2XX_NET
             }
         }
 
-        private const int CommandHeaderSize = 12;
+        private const int CommandHeaderSize = 13;
         private const int BatchCommandSize = 8;
 
         private void RunPacket(byte[] data, int offset)
@@ -188,9 +187,7 @@ namespace FTD2XX_NET
             var commandType = (uint)(data[offset + 3] | data[offset + 4] << 8);
             var requestId = (ushort)(data[offset + 5] | data[offset + 6] << 8);
             var programUpdate = data[offset + 10];
-            // The count byte holds only the low 8 bits of the count; the length gives it whole.
-            var size = data[offset + 1] | data[offset + 2] << 8;
-            var numCommands = (size - CommandHeaderSize - 1) / BatchCommandSize;
+            var numCommands = data[offset + 11] | data[offset + 12] << 8;
             var results = new List<byte>();
             byte errorFlag = 0;
 

@@ -145,11 +145,12 @@ namespace Branoria.MtProxy.Common
     }
 
     /// <summary>
-    /// Parameter kinds of the USB debug interface's parameter read: target memory.
+    /// Parameter kinds of the USB debug interface's parameter read: target memory. It is the FPGA
+    /// board's target memory interface too, so one memory read request serves both adapters.
     /// </summary>
     public enum ParameterTypeForMtProxyWithUsbDebugIf : uint
     {
-        NUM_16 = 16,
+        NUM_16 = (uint)Branoria.RapidScope.Plugin.DataInterface.Mt,
     }
 
     /// <summary>

@@ -15,8 +15,8 @@ namespace Branoria.RapidScope.Plugin
         public const byte Header = 0x02;
         public const byte Footer = 0x1A;
         /// <summary>Bytes before the batch commands: header, length, type, request id, code
-        /// type, cycles, loop control, program update and the number of batch commands.</summary>
-        public const int HeaderSize = 12;
+        /// type, cycles, loop control, program update and the number of batch commands (2).</summary>
+        public const int HeaderSize = 13;
         public const int BatchCommandSize = 8;
 
         public Node Sender;
@@ -45,11 +45,12 @@ namespace Branoria.RapidScope.Plugin
                 c => Enum.IsDefined(typeof(Command1), (byte)c) ? ((Command1)c).ToString() : string.Format("0x{0:X2}", c));
 
         /// <summary>
-        /// A packet is valid once a builder has set its batch commands (possibly none).
+        /// A packet is valid once a builder has set its batch commands (possibly none) and its
+        /// length fits the length field.
         /// </summary>
         public bool IsValid
         {
-            get { return BatchCommands != null && BatchCommands.Length <= byte.MaxValue; }
+            get { return BatchCommands != null && GetSize() <= ushort.MaxValue; }
         }
 
         public uint GetSize()
@@ -60,7 +61,7 @@ namespace Branoria.RapidScope.Plugin
         /// <summary>
         /// The packet as the board reads it. Multi-byte fields are little-endian:
         /// 0x02, length (2), command type (2), request id (2), code type, cycles, loop control,
-        /// program update, number of batch commands, then each batch command as Command1,
+        /// program update, number of batch commands (2), then each batch command as Command1,
         /// Command2, Addr (2), Data (4), and 0x1A.
         /// </summary>
         public byte[] ToBinary()
@@ -80,6 +81,7 @@ namespace Branoria.RapidScope.Plugin
             data[9] = LoopControl;
             data[10] = ProgramUpdate;
             data[11] = (byte)commands.Length;
+            data[12] = (byte)(commands.Length >> 8);
             var offset = HeaderSize;
             foreach (var command in commands)
             {
