@@ -25,6 +25,7 @@ namespace Branoria.MtProxy.Client
         private static readonly Stopwatch _clock = Stopwatch.StartNew();
 
         private readonly BlockingCollection<uint[]> _requestQueue = new BlockingCollection<uint[]>();
+        private readonly object _reportLock = new object();
         private TcpClient _errorReportClient;
         private bool _disposed;
 
@@ -165,8 +166,7 @@ namespace Branoria.MtProxy.Client
                     var report = ErrorReportForStreamQueue.Read(reader);
                     if (report.ErrorCode != (uint)ErrorCode.NoError)
                     {
-                        double receivedTime = _clock.Elapsed.TotalMilliseconds;
-                        ErrorReportReceived?.Invoke(new ErrorReport(report.ErrorCode, report.Message), ref receivedTime);
+                        ReportError((ErrorCode)report.ErrorCode, report.Message);
                     }
                 }
             }
@@ -181,10 +181,17 @@ namespace Branoria.MtProxy.Client
             }
         }
 
+        /// <summary>
+        /// Both threads report here; the lock hands the reports to the handlers one at a time, so
+        /// a handler that ends the process (Environment.Exit) never runs beside another.
+        /// </summary>
         private void ReportError(ErrorCode errorCode, string message)
         {
-            double receivedTime = _clock.Elapsed.TotalMilliseconds;
-            ErrorReportReceived?.Invoke(new ErrorReport((uint)errorCode, message), ref receivedTime);
+            lock (_reportLock)
+            {
+                double receivedTime = _clock.Elapsed.TotalMilliseconds;
+                ErrorReportReceived?.Invoke(new ErrorReport((uint)errorCode, message), ref receivedTime);
+            }
         }
 
         public void Dispose()
