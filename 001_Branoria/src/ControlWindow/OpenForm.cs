@@ -44,6 +44,9 @@ namespace Branoria.ControlWindow
                 s, e, this.autoCheckBox, this.reloadTimer, this.model, portNum, this.treeViewAdv1, this.SelectedPeripheral);
 
             this.treeViewAdv1.SelectionChanged += (s, e) => controller.DisplayDescriptionBox(s, e, this.treeViewAdv1, this.descriptionBox);
+            // A click forgets the column of the last double click, so that only the expansion that
+            // comes with a double click on a value is undone.
+            this.treeViewAdv1.MouseDown += (s, e) => this.doubleClickedColumn = null;
             this.treeViewAdv1.NodeMouseDoubleClick += (s, e) => controller.GetDoubleClickedColumn(s, e, out this.doubleClickedColumn);
             this.treeViewAdv1.Expanded += (s, e) => controller.StopValueColumnCollapsed(s, e, this.doubleClickedColumn);
             this.treeViewAdv1.PreviewKeyDown += (s, e) => controller.Button1_PreviewKeyDown(s, e, this.nodeComboBox);

@@ -575,7 +575,7 @@ namespace Branoria.ControlWindow
                     /// This variable is a value list item obtained in 8bit range.
                     /// </summary>
                     ushort registerValue
-                        = CommandTransceiver.GetMemory(portNum, (ushort)address, 8, timeout)[0];
+                        = CommandTransceiver.GetMemory(portNum, (ushort)address, 1, timeout)[0];
 
                     registerValueList.Add(Convert.ToByte(registerValue));
                     address++;
@@ -1419,11 +1419,11 @@ namespace Branoria.ControlWindow
                 int registerMax = maxBit % 8;
                 for (int regNum = 0; regNum < registerValueList.Count(); regNum++)
                 {
-                    // Only whole bytes before the final byte of the field are copied completely
-                    // here. The final byte is handled by the next branch.
+                    // Bytes before the final byte of the field are copied up to bit 7, the first
+                    // one from the field's lowest bit. The final byte is handled by the next branch.
                     if (regNum >= start / 8 && regNum < end / 8 - 1)
                     {
-                        for (int bitNum = 0; bitNum < 8; bitNum++)
+                        for (int bitNum = (regNum == start / 8) ? registerMin : 0; bitNum < 8; bitNum++)
                         {
                             if ((registerValueList[regNum] & (1 << bitNum)) != 0)
                             {
@@ -1434,7 +1434,7 @@ namespace Branoria.ControlWindow
                     }
                     else if (regNum == (end / 8) - 1)
                     {
-                        for (int bitNum = registerMin; bitNum <= registerMax; bitNum++)
+                        for (int bitNum = (regNum == start / 8) ? registerMin : 0; bitNum <= registerMax; bitNum++)
                         {
                             if ((registerValueList[regNum] & (1 << bitNum)) != 0)
                             {
@@ -1496,6 +1496,7 @@ namespace Branoria.ControlWindow
                     /// </summary>
                     List<byte> registerValueList
                         = GetRegisterValue(portNum, registerNode.Address, registerNode.Size, registerNode.Access, timeout);
+                    registerNode.Value = registerValueList;
                     registerNode.Text = ConvertRegisterValue2Text(registerValueList);
 
                     foreach (ColumnNode fieldNode in registerNode.Nodes)
