@@ -150,7 +150,8 @@ namespace RaldeNo
 
             public void SaveSettings(string settingFilePath)
             {
-                if (settingFilePath != null)
+                // The debugger passes "" when no setting file is given.
+                if (!string.IsNullOrEmpty(settingFilePath))
                 {
                     using (var ms = new MemoryStream())
                     {
@@ -681,6 +682,9 @@ namespace RaldeNo
                     memoryDataGridView.FirstDisplayedScrollingRowIndex = rowPosition;
                     // Column 0 holds the address, so the value column is colPosition + 1.
                     memoryDataGridView[colPosition + 1, rowPosition].Selected = true;
+                    // Mono's grid does not scroll to FirstDisplayedScrollingRowIndex, only to the
+                    // current cell.
+                    memoryDataGridView.CurrentCell = memoryDataGridView[colPosition + 1, rowPosition];
                 }
             }
             catch (System.Net.Sockets.SocketException ex)
