@@ -19,13 +19,10 @@ namespace Aga.Controls.Tree
 
     public class TreeNodeAdvMouseEventArgs : EventArgs
     {
-        public TreeNodeAdvMouseEventArgs(TreeNodeAdv node, NodeControl control)
+        public TreeNodeAdvMouseEventArgs(NodeControl control)
         {
-            Node = node;
             Control = control;
         }
-
-        public TreeNodeAdv Node { get; }
 
         /// <summary>The node control under the mouse, or null.</summary>
         public NodeControl Control { get; }

@@ -87,7 +87,7 @@ namespace Aga.Controls.Tree
             FullPath = path;
         }
 
-        public object[] FullPath { get; }
+        internal object[] FullPath { get; }
 
         public object FirstNode => FullPath.Length > 0 ? FullPath[0] : null;
 

@@ -26,15 +26,15 @@ namespace Aga.Controls.Tree
         /// <summary>The model's node that this row shows.</summary>
         public object Tag { get; }
 
-        public TreeNodeAdv Parent { get; }
+        internal TreeNodeAdv Parent { get; }
 
-        public int Level { get; }
+        internal int Level { get; }
 
-        public bool IsExpanded { get; private set; }
+        internal bool IsExpanded { get; private set; }
 
         internal bool HasChildren => ((Node)Tag).Nodes.Count > 0;
 
-        public void Expand()
+        internal void Expand()
         {
             if (IsExpanded) return;
             IsExpanded = true;
@@ -337,7 +337,7 @@ namespace Aga.Controls.Tree
             TreeNodeAdv node = RowAt(e.Y, rows);
             if (node == null || e.Button != MouseButtons.Left || e.X < (node.Level + 1) * Indent) return;
             NodeControl control = ControlAt(node, RowTop(rows.IndexOf(node)), e.X);
-            NodeMouseDoubleClick?.Invoke(this, new TreeNodeAdvMouseEventArgs(node, control));
+            NodeMouseDoubleClick?.Invoke(this, new TreeNodeAdvMouseEventArgs(control));
             if (control is EditableControl editable && !(control is NodeCheckBox))
             {
                 editable.BeginEdit();

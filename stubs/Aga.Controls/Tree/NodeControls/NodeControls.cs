@@ -18,7 +18,7 @@ namespace Aga.Controls.Tree.NodeControls
 
         public event EventHandler<NodeControlValueEventArgs> IsVisibleValueNeeded;
 
-        public object GetValue(TreeNodeAdv node)
+        internal object GetValue(TreeNodeAdv node)
         {
             return PropertyAccessor.Get(node.Tag, DataPropertyName);
         }
