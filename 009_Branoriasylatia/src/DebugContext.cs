@@ -2500,7 +2500,8 @@ namespace Branoria.sylatia
             //数が多いとメモリの取得に時間がかかるので 一度取得してキャッシュする
             var memory = new Dictionary<uint, byte>();
             var addrVal = (uint)(addr & 0xfffffffe);
-            var limit = size;
+            // The read starts at the even address below an odd one, so it takes that byte more.
+            var limit = size + (addr & 1);
             if (size % 2 != 0)
             {
                 limit++;
