@@ -78,6 +78,7 @@ namespace Branoria.Tests
                 Assert.Contains("contents=\"0700\"", mi.Cmd("-data-read-memory-bytes 0x8000 2"));
                 Assert.Contains("^done", mi.Cmd("-data-write-memory 0x8002 1 9"));
                 Assert.Contains("data=[\"0x09\"]", mi.Cmd("-data-read-memory 0x8002 x 1 1 1"));
+                Assert.Contains("contents=\"000900\"", mi.Cmd("-data-read-memory-bytes 0x8001 3"));
                 Assert.Contains("{address=\"0x0020\",func-name=\"add\",offset=\"0\",inst=\"", mi.Cmd("-data-disassemble -s 0x20 -e 0x24 -- 0"));
                 Assert.Contains("^error,msg=\"Undefined MI command: nosuch\"", mi.Cmd("-nosuch"));
                 Assert.Contains("^error,msg=\"Undefined show command", mi.Cmd("-gdb-show foo"));
