@@ -13,7 +13,7 @@
 //   reads size bytes of memory at Addr (0x80: extended memory); 0x51 polls the memory byte at Addr
 //   until it masked (Data bits 8-15) equals Data bits 0-7; 0x20/0x21 set/get the clock divider;
 //   0x70/0x71 set/get the polling timeout (4 bytes); 0x30 resets the debug interface;
-// - 0x20 reads FPGA information: Command2 is the item | 0x40 (Command2.VERSION): 0x00 RTL version,
+// - 0x20 reads FPGA information: Command2 is the item | 0x80 (Command2.VERSION): 0x00 RTL version,
 //   0x10 model, 0x20 project version, 0x40 to 0x70 the user text, four characters each (4 bytes);
 // - 0x0C sends a byte (Data) to the target's UART monitor; 0x10 with Command2 0x05 runs the sent
 //   bytes as a write (address, size, data: memory written), 0x0C with Command2 0x01 as a read
@@ -61,7 +61,7 @@ namespace FTD2XX_NET
         private const uint SramCapacity = 0x3FFFF;
         private const uint MainLoopCommand = 0x0200;
         private const uint InterruptCommand = 0x0004;
-        private const byte VersionFlag = 0x40;
+        private const byte VersionFlag = 0x80;
         private const byte ErrorCommand = 0x04;
         private const byte ErrorPollingTimeout = 0x08;
         private const uint DefaultDivider = 16;

@@ -193,6 +193,7 @@ namespace Branoria.Tests
                 Assert.Equal(2UL, c.Call(BuiltinSingleApiId.READ_INTSTATE, a => { a.ResetMatisse(Me); a.ReadCpuStatus(Me, Me); }).Data);
 
                 Assert.Equal(0x20210716UL, c.Call(BuiltinSingleApiId.GET_INTERFACE_VERSION, a => a.GetInterfaceVersion(Me, Me, 0)).Data);
+                Assert.Equal(0x456D756CUL, c.Call(BuiltinSingleApiId.GET_INTERFACE_VERSION, a => a.GetInterfaceVersion(Me, Me, 0x70)).Data);
                 Assert.Equal(9UL, c.Call(BuiltinSingleApiId.GET_CLOCK_DIVIDER_RATIO, a => { a.SetClockDivisionRatio(Me, 9); a.GetClockDivisionRatio(Me, Me); }).Data);
                 // The debug interface clock in Hz is 25 MHz over the divider plus one.
                 c.Api.SetDebugIfClock(Me, Me, 1000000);

@@ -87,7 +87,7 @@ namespace Branoria.RapidScope.Plugin
         ProgramIfCounter = 0x04,
         DataSram = 0x05,
         /// <summary>With <see cref="Command1.ReadFpga"/>: ORed with the version item number.</summary>
-        VERSION = 0x40,
+        VERSION = 0x80,
     }
 
     /// <summary>
