@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Threading;
@@ -41,7 +42,8 @@ namespace Branoria.RapidScope.Lsi
         InterfaceType _interfaceType;
 
         readonly Dictionary<BuiltinSpecialApiId, ResponseData?> _specialResponseTable = new Dictionary<BuiltinSpecialApiId, ResponseData?>();
-        readonly Dictionary<BuiltinSingleApiId, ResponseData?> _singleResponseTable = new Dictionary<BuiltinSingleApiId, ResponseData?>();
+        // Written by the client's receiving thread while a waiting task reads it.
+        readonly ConcurrentDictionary<BuiltinSingleApiId, ResponseData?> _singleResponseTable = new ConcurrentDictionary<BuiltinSingleApiId, ResponseData?>();
         bool _isInitializeDone = false;
         readonly Dictionary<BuiltinSingleApiId, int> _stringArgPosition = new Dictionary<BuiltinSingleApiId, int>() {
             { BuiltinSingleApiId.WRITE_HBPADDR,         5},
@@ -708,7 +710,7 @@ namespace Branoria.RapidScope.Lsi
                 if (waitTime < timeout)
                 {
                     response = _singleResponseTable[apiId].Value;
-                    _singleResponseTable.Remove(apiId);
+                    _singleResponseTable.TryRemove(apiId, out _);
                 }
                 else
                 {
