@@ -135,8 +135,14 @@ namespace Branoria.Tests
             public string Cell(string value = "")
             {
                 // A click on the column header gives the grid the focus and keeps its current cell.
-                On("Memory Window", "mousemove --window %1 97 47 click 1 sleep 1 key F2 sleep 1 key ctrl+a ctrl+c sleep 0.5");
-                string shown = Tool("xclip", "-o -selection clipboard");
+                // Under load the editor may not open in time: then it is closed and tried again.
+                string shown = "";
+                for (int i = 0; i < 3 && shown == ""; i++)
+                {
+                    if (i > 0) Tool("xdotool", "key Escape sleep 2");
+                    On("Memory Window", "mousemove --window %1 97 47 click 1 sleep 1 key F2 sleep 1 key ctrl+a ctrl+c sleep 0.5");
+                    shown = Tool("xclip", "-o -selection clipboard");
+                }
                 Tool("xdotool", $"type --delay 50 \"{value}\"");
                 Tool("xdotool", "key Return sleep 2");
                 return shown;
