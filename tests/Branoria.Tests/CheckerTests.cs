@@ -32,7 +32,7 @@ namespace Branoria.Tests
         /// <summary>MtProxy with a settings file of its own on a free port; USB debug board, or the FPGA board.</summary>
         public class Proxy : IDisposable
         {
-            public readonly int Port = FreePort();
+            public readonly int Port = Run.FreePort();
             readonly Process _process;
 
             public Proxy() : this(false)
@@ -42,8 +42,7 @@ namespace Branoria.Tests
             internal Proxy(bool fpga)
             {
                 var config = Run.NewDir();
-                Directory.CreateDirectory(Path.Combine(config, "BRANORIA", "MtProxy"));
-                File.WriteAllText(Path.Combine(config, "BRANORIA", "MtProxy", "Settings.ini"), "[MtProxy]\nPort=" + Port + "\n");
+                Run.WriteMtProxySettings(config, Port);
                 var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Run.Bin, "MtProxy.exe") + "\"" + (fpga ? " --usb-description=RapidScope_FPGA_A" : "")) { UseShellExecute = false };
                 psi.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
                 psi.EnvironmentVariables.Remove("USBDEBUG_BOARD");
@@ -189,15 +188,6 @@ namespace Branoria.Tests
             }
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         Run Checker(string args, int port)
         {
             return Run.Program("MtChecker.exe", "--mtproxy-address=127.0.0.1 --mtproxy-port=" + port + " " + args, _dir);
@@ -293,7 +283,7 @@ namespace Branoria.Tests
         [Fact]
         public void WithoutMtProxyTheConnectionFailureIsReported()
         {
-            var r = Checker("--single-api=READ_MATISSE_ID,0,1024,0", FreePort());
+            var r = Checker("--single-api=READ_MATISSE_ID,0,1024,0", Run.FreePort());
             Assert.True(r.Err.Contains("Unable to connect to the MtProxy server."), r.ToString());
             Assert.DoesNotContain("Response ->", r.Out);
         }

@@ -43,12 +43,8 @@ namespace Branoria.Tests
 
             public Board()
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                Directory.CreateDirectory(Path.Combine(Config, "BRANORIA", "MtProxy"));
-                File.WriteAllText(Path.Combine(Config, "BRANORIA", "MtProxy", "Settings.ini"), "[MtProxy]\nPort=" + Port + "\n");
+                Port = Run.FreePort();
+                Run.WriteMtProxySettings(Config, Port);
                 _process = Process.Start(StartInfo("xvfb-run", "-a sh -c 'echo \"$DISPLAY $XAUTHORITY $$\" > display.tmp; mv display.tmp display; trayer & sleep 1; exec mono \"" + Path.Combine(Run.Bin, "MtProxy.exe") + "\"'"));
                 _process.BeginOutputReadLine();
                 _process.BeginErrorReadLine();

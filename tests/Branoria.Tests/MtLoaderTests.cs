@@ -20,15 +20,14 @@ namespace Branoria.Tests
         /// <summary>MtProxy with a settings file of its own on a free port, and a program built by mtcc.</summary>
         public class Board : IDisposable
         {
-            public readonly int Port = FreePort();
+            public readonly int Port = Run.FreePort();
             public readonly string Elf;
             readonly Process proxy;
 
             public Board()
             {
                 var config = Run.NewDir();
-                Directory.CreateDirectory(Path.Combine(config, "BRANORIA", "MtProxy"));
-                File.WriteAllText(Path.Combine(config, "BRANORIA", "MtProxy", "Settings.ini"), "[MtProxy]\nPort=" + Port + "\n");
+                Run.WriteMtProxySettings(config, Port);
                 var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Run.Bin, "MtProxy.exe") + "\"") { UseShellExecute = false };
                 psi.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
                 psi.EnvironmentVariables.Remove("USBDEBUG_BOARD");
@@ -59,15 +58,6 @@ namespace Branoria.Tests
         public MtLoaderTests(Board board)
         {
             this.board = board;
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         Run Load(string args) => Run.Program("mtloader.exe", args + " --mtproxy-port=" + board.Port, dir);
@@ -168,7 +158,7 @@ namespace Branoria.Tests
         [Fact]
         public void WithoutMtProxyReportsConnectionFailed()
         {
-            var r = Run.Program("mtloader.exe", "\"" + board.Elf + "\" --mtproxy-port=" + FreePort(), dir);
+            var r = Run.Program("mtloader.exe", "\"" + board.Elf + "\" --mtproxy-port=" + Run.FreePort(), dir);
             Assert.True(r.ExitCode == 1 && r.Out.Contains("ConnectionFailed: "), r.ToString());
         }
 
@@ -203,7 +193,7 @@ namespace Branoria.Tests
             var raw = Enumerable.Range(0, 0x8000).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(Path.Combine(dir, "big.bin"), raw);
             // Nothing listens on this port: the image is written before mtloader connects.
-            Run.Program("mtloader.exe", "big.bin --out=big.out --mtproxy-port=" + FreePort(), dir);
+            Run.Program("mtloader.exe", "big.bin --out=big.out --mtproxy-port=" + Run.FreePort(), dir);
             var image = File.ReadAllBytes(Path.Combine(dir, "big.out"));
             // 0x8000 less the program header and one block header.
             Assert.Equal(0x7FF2, image[10] | image[11] << 8);

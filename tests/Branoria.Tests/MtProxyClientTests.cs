@@ -31,14 +31,13 @@ namespace Branoria.Tests
 
         public class Server : IDisposable
         {
-            public readonly int Port = FreePort();
+            public readonly int Port = Run.FreePort();
             readonly Process _process;
 
             public Server()
             {
                 var dir = Run.NewDir();
-                Directory.CreateDirectory(Path.Combine(dir, "BRANORIA", "MtProxy"));
-                File.WriteAllText(Path.Combine(dir, "BRANORIA", "MtProxy", "Settings.ini"), "[MtProxy]\nPort=" + Port + "\n");
+                Run.WriteMtProxySettings(dir, Port);
                 var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Run.Bin, "MtProxy.exe") + "\"")
                 {
                     WorkingDirectory = dir,
@@ -118,15 +117,6 @@ namespace Branoria.Tests
             {
                 Client.Dispose();
             }
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         static uint[] Words(params object[] items)
@@ -269,7 +259,7 @@ namespace Branoria.Tests
         [Fact]
         public void UnreachableMtProxyIsReported()
         {
-            using (var session = new Session(FreePort()))
+            using (var session = new Session(Run.FreePort()))
             {
                 session.Client.StartReceivingErrorReport();
                 session.Api.ReadCpuStatus(Me, Me);

@@ -40,12 +40,8 @@ namespace Branoria.Tests
 
             public Server()
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                Directory.CreateDirectory(Path.Combine(Config, "BRANORIA", "MtProxy"));
-                File.WriteAllText(Path.Combine(Config, "BRANORIA", "MtProxy", "Settings.ini"), "[MtProxy]\nPort=" + Port + "\n");
+                Port = Run.FreePort();
+                Run.WriteMtProxySettings(Config, Port);
                 Process = Process.Start(StartInfo("xvfb-run", "-a sh -c 'echo \"$DISPLAY $XAUTHORITY $$\" > display; trayer & sleep 1; exec mono \"" + Path.Combine(Run.Bin, "MtProxy.exe") + "\"'"));
                 Process.BeginOutputReadLine();
                 Process.BeginErrorReadLine();

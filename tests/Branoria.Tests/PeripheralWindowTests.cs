@@ -127,10 +127,7 @@ namespace Branoria.Tests
             {
                 File.WriteAllText(Path.Combine(s.Dir, "t.c"), "int main(void) { return 0; }\n");
                 Assert.Equal(0, Run.Program("mtcc.exe", "-o t t.c", s.Dir).ExitCode);
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
+                int port = Run.FreePort();
                 p = s.Start("mono", "--debug \"" + Path.Combine(Run.Bin, "sylatia.exe") + "\" --interpreter=mi --sim-mode=true --data-size=8 " +
                                     $"--debug-port={port} --show-peripheral-window=true --peripheral-window-setting=pw.ini");
             }

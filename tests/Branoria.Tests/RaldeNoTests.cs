@@ -21,22 +21,13 @@ namespace Branoria.Tests
     {
         const string ProgC = "unsigned char buf[16];\nint counter;\n\nint main(void)\n{\n    while (1) {\n        counter++;\n    }\n    return 0;\n}\n";
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>An Xvfb screen of the test's own, sylatia (MI, simulator) on it with main.c built, and the tools that drive the window.</summary>
         sealed class Screen : IDisposable
         {
             readonly List<Process> started = new List<Process>();
             readonly string display;
             public readonly string Dir = Run.NewDir();
-            public readonly int Port = FreePort();
+            public readonly int Port = Run.FreePort();
             Process sylatia;
             int token;
 
@@ -229,7 +220,7 @@ namespace Branoria.Tests
                 Assert.Contains("RaldeNo.exe [Process ID of VSCode] [Debug port number (0<)] [setting file path]", p.StandardOutput.ReadToEnd());
 
                 s.Sylatia();
-                p = s.Mono("RaldeNo.exe", $"0 {FreePort()} mw.json");
+                p = s.Mono("RaldeNo.exe", $"0 {Run.FreePort()} mw.json");
                 string message = "";
                 for (int i = 0; i < 5 && message == ""; i++)
                 {
@@ -260,7 +251,7 @@ namespace Branoria.Tests
                 Assert.True(CommandTransceiver.InvalidateNextContinue(s.Port));   // stopped: the next continue only stops
                 Assert.Contains("*stopped,reason=\"end-stepping-range\"", s.Mi("-exec-continue", @"^\*stopped"));
 
-                Assert.Throws<SocketException>(() => CommandTransceiver.GetMemory(FreePort(), 0, 1, 1000));
+                Assert.Throws<SocketException>(() => CommandTransceiver.GetMemory(Run.FreePort(), 0, 1, 1000));
                 var silent = new TcpListener(IPAddress.Loopback, 0);
                 silent.Start();
                 Assert.Throws<SocketException>(() => CommandTransceiver.GetMemory(((IPEndPoint)silent.LocalEndpoint).Port, 0, 1, 300));

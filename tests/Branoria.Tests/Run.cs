@@ -30,6 +30,23 @@ namespace Branoria.Tests
             return dir;
         }
 
+        /// <summary>A TCP port on 127.0.0.1 that nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>MtProxy's settings file under CONFIG (its XDG_CONFIG_HOME), giving it PORT.</summary>
+        public static void WriteMtProxySettings(string config, int port)
+        {
+            Directory.CreateDirectory(Path.Combine(config, "BRANORIA", "MtProxy"));
+            File.WriteAllText(Path.Combine(config, "BRANORIA", "MtProxy", "Settings.ini"), "[MtProxy]\nPort=" + port + "\n");
+        }
+
         /// <summary>Starts bin/EXE under mono in DIR, feeds STDIN and waits for the end.</summary>
         public static Run Program(string exe, string args, string dir, string stdin = null, int timeoutMs = 60000)
         {

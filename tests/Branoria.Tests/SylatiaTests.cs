@@ -35,15 +35,6 @@ namespace Branoria.Tests
             public void Dispose() => S.Dispose();
         }
 
-        static int FreePort()
-        {
-            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void MiSessionRunsStepsAndInspectsTheProgram()
         {
@@ -136,7 +127,7 @@ namespace Branoria.Tests
         [Fact]
         public void DebugPortAnswersMiCommandsFromTcpClients()
         {
-            var port = FreePort();
+            var port = Run.FreePort();
             using (var mi = new Mi($"--sim-mode=true --debug-port={port}"))
             {
                 mi.Cmd("-file-exec-and-symbols prog.elf");
@@ -161,7 +152,7 @@ namespace Branoria.Tests
         [Fact]
         public void BoardModeRunsWhileMtProxyListensAndQuitsWithout()
         {
-            var port = FreePort();
+            var port = Run.FreePort();
             using (var mi = new Mi($"--sim-mode=false --mtproxy-port={port} --debug-port=0"))
                 Assert.Contains("^error,msg=\"Couldn't connect to debug server. Debug start failed.\"", mi.Cmd("-file-exec-and-symbols prog.elf"));
 
