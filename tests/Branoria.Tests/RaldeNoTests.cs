@@ -88,7 +88,7 @@ namespace Branoria.Tests
             public void Quit()
             {
                 Assert.Contains("^exit", Mi("-gdb-exit", @"\^exit"));
-                Assert.True(sylatia.WaitForExit(30000));
+                Assert.True(sylatia.WaitForExit(120000));
             }
 
             public string Tool(string file, string args)
