@@ -598,7 +598,8 @@ namespace RaldeNo
                 {
                     // テーブルセル数pingのLocal読み出し相当のタイムアウト秒数[ms]を設定
                     int timeoutValue = this.GetNumReloadCells() * this.TimeoutCoef;
-                    value = await CommandTransceiver.GetMemoryAsync(this._debugPortNum, startAddress, (ushort)(this._rowCount * this._colCount), timeoutValue).ConfigureAwait(false);
+                    // The grid is filled below, so the rest of this method resumes on the UI thread.
+                    value = await CommandTransceiver.GetMemoryAsync(this._debugPortNum, startAddress, (ushort)(this._rowCount * this._colCount), timeoutValue);
                     // A short reply leaves the grid untouched. Indexing into value below would
                     // otherwise go out of range.
                     if (value.Count<ushort>() != this._rowCount * this._colCount)
