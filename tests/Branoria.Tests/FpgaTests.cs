@@ -54,8 +54,13 @@ namespace Branoria.Tests
                     Thread.Sleep(100);
                 }
                 _display = File.ReadAllText(display).Split();
-                Exec("xdotool", "search --sync --name \"^Select USB Device$\" windowfocus %1 key Return");
-                Balloon = Exec("xdotool", "search --sync --name \"^MtProxy connected to\" getwindowname %1").Trim();
+                // The dialog may be mapped before it takes keys: Return is pressed again while it is shown and no balloon is.
+                for (var i = 0; i < 60 && string.IsNullOrEmpty(Balloon); i++)
+                {
+                    Exec("xdotool", "search --onlyvisible --name \"^Select USB Device$\" windowfocus %1 sleep 1 key Return");
+                    Thread.Sleep(1000);
+                    Balloon = Exec("xdotool", "search --name \"^MtProxy connected to\" getwindowname %1").Trim();
+                }
             }
 
             ProcessStartInfo StartInfo(string program, string args)
