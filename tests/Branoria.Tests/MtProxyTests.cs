@@ -237,7 +237,7 @@ namespace Branoria.Tests
                 // The menu opens above the icon: Dump Log, then Exit(E) at its foot.
                 var log = Path.Combine(server.Config, "dump.log");
                 server.Exec("xdotool", "search --classname panel mousemove --window %1 12 12 click 3 sleep 1 mousemove_relative -- 36 -35 click 1");
-                server.Exec("xdotool", "search --sync --onlyvisible --name \"^Save As$\" windowfocus %1 type \"" + log + "\"");
+                server.Exec("xdotool", "search --sync --onlyvisible --name \"^Save As$\" windowfocus %1 sleep 1 type \"" + log + "\"");
                 server.Exec("xdotool", "key Return");
                 for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("MtProxy initialization completed")); i++)
                 {
