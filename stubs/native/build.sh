@@ -12,7 +12,7 @@ for d in "$here"/*/; do
   n=$(basename "$d")
   ls "$d"*.c >/dev/null 2>&1 || continue
   out="$bin/lib$n.so"
-  if [ ! -e "$out" ] || [ -n "$(find "$d" -newer "$out" -name '*.[ch]')" ]; then
+  if [ ! -e "$out" ] || [ "$here/build.sh" -nt "$out" ] || [ -n "$(find "$d" -newer "$out" -name '*.[ch]')" ]; then
     gcc -shared -fPIC -O2 -Wall -Wl,-soname,"lib$n.so" -o "$out" "$d"*.c
   fi
 done
