@@ -44,54 +44,17 @@ namespace Branoria.Tests
 </peripherals></device>";
 
         /// <summary>An Xvfb screen of the test's own, the programs started on it, and the tools that drive them.</summary>
-        sealed class Screen : IDisposable
+        sealed class Screen : XScreen
         {
-            readonly List<Process> started = new List<Process>();
-            readonly string display;
-            public readonly string Dir = Run.NewDir();
-
-            public Screen(string ini)
+            public Screen(string ini) : base(20000, "0.5", 30000)
             {
-                var xvfb = Start("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp");
-                display = ":" + xvfb.StandardOutput.ReadLine().Trim();
                 File.WriteAllText(Path.Combine(Dir, "dev.xml"), Xml);
                 File.WriteAllText(Path.Combine(Dir, "pw.ini"), "[FilePath]\nXMLFilePath=dev.xml\n" + ini);
             }
 
-            public Process Start(string file, string args)
-            {
-                var psi = new ProcessStartInfo(file, args)
-                {
-                    WorkingDirectory = Dir, UseShellExecute = false,
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                };
-                if (display != null) psi.EnvironmentVariables["DISPLAY"] = display;
-                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-                var p = Process.Start(psi);
-                started.Add(p);
-                return p;
-            }
-
-            public string Tool(string file, string args)
-            {
-                var p = Start(file, args);
-                var output = p.StandardOutput.ReadToEndAsync();
-                if (!p.WaitForExit(20000)) p.Kill();
-                return output.Result;
-            }
-
-            /// <summary>xdotool on the window named TITLE (%1).</summary>
-            public string On(string title, string commands) => Tool("xdotool", "search --sync --onlyvisible --name \"^" + title + "$\" sleep 0.5 " + commands);
-
             public void Click(int x, int y, int count = 1) => On("PeripheralWindow", $"mousemove --window %1 {x} {y} click --repeat {count} --delay 100 1 sleep 0.7");
 
             public void Keys(string keys) => Tool("xdotool", "key --delay 50 " + keys + " sleep 0.7");
-
-            public bool Shown(string title, bool shown = true)
-            {
-                for (int i = 0; i < 150 && (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") != shown; i++) Thread.Sleep(200);
-                return (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") == shown;
-            }
 
             /// <summary>Copies the text of the focused text box of the window.</summary>
             public string Copy(int x, int y)
@@ -110,11 +73,6 @@ namespace Branoria.Tests
             }
 
             public string Ini => File.ReadAllText(Path.Combine(Dir, "pw.ini"));
-
-            public void Dispose()
-            {
-                foreach (var p in started.AsEnumerable().Reverse()) { try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { } }
-            }
         }
 
         /// <summary>sylatia in MI mode, in the simulator, with its debug port and the peripheral window.</summary>

@@ -22,36 +22,18 @@ namespace Branoria.Tests
         const string ProgC = "unsigned char buf[16];\nint counter;\n\nint main(void)\n{\n    while (1) {\n        counter++;\n    }\n    return 0;\n}\n";
 
         /// <summary>An Xvfb screen of the test's own, sylatia (MI, simulator) on it with main.c built, and the tools that drive the window.</summary>
-        sealed class Screen : IDisposable
+        sealed class Screen : XScreen
         {
-            readonly List<Process> started = new List<Process>();
-            readonly string display;
-            public readonly string Dir = Run.NewDir();
             public readonly int Port = Run.FreePort();
             Process sylatia;
             int token;
 
-            public Screen()
+            public Screen() : base(120000, "1", 120000)
             {
-                display = ":" + Start("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp").StandardOutput.ReadLine().Trim();
                 File.WriteAllText(Path.Combine(Dir, "main.c"), ProgC);
                 Directory.CreateDirectory(Path.Combine(Dir, "out"));
                 var r = Run.Program("mtcc.exe", "-g main.c -o out/prog", Dir);
                 Assert.True(r.ExitCode == 0, r.ToString());
-            }
-
-            public Process Start(string file, string args)
-            {
-                var psi = new ProcessStartInfo(file, args)
-                {
-                    WorkingDirectory = Dir, UseShellExecute = false,
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                };
-                if (display != null) psi.EnvironmentVariables["DISPLAY"] = display;
-                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-                var p = Process.Start(psi);
-                started.Add(p);
-                return p;
             }
 
             public Process Mono(string exe, string args) => Start("mono", "\"" + Path.Combine(Run.Bin, exe) + "\" " + args);
@@ -91,23 +73,6 @@ namespace Branoria.Tests
                 Assert.True(sylatia.WaitForExit(120000));
             }
 
-            public string Tool(string file, string args)
-            {
-                var p = Start(file, args);
-                var output = p.StandardOutput.ReadToEndAsync();
-                if (!p.WaitForExit(120000)) p.Kill();
-                return output.Result;
-            }
-
-            /// <summary>xdotool on the window named TITLE (%1).</summary>
-            public string On(string title, string commands) => Tool("xdotool", "search --sync --onlyvisible --name \"^" + title + "$\" sleep 1 " + commands);
-
-            public bool Shown(string title, bool shown = true)
-            {
-                for (int i = 0; i < 600 && (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") != shown; i++) Thread.Sleep(200);
-                return (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") == shown;
-            }
-
             /// <summary>Enters ADDRESS (hex or a variable) in the address box.</summary>
             public void Address(string address)
             {
@@ -140,11 +105,6 @@ namespace Branoria.Tests
             }
 
             public string Read(string name) => File.ReadAllText(Path.Combine(Dir, name));
-
-            public void Dispose()
-            {
-                foreach (var p in started.AsEnumerable().Reverse()) { try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { } }
-            }
         }
 
         [Fact]

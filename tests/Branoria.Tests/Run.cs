@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Text;
 
@@ -137,6 +139,65 @@ namespace Branoria.Tests
         public void Dispose()
         {
             if (!p.HasExited) p.Kill();
+        }
+    }
+
+    /// <summary>
+    /// An Xvfb screen of a test's own and a scratch folder, the processes started on it, and the
+    /// xdotool and xclip runs that drive its windows: each run is killed after TOOL_TIMEOUT_MS, a
+    /// window is given SETTLE seconds once found, and a window is awaited up to SHOWN_WAIT_MS.
+    /// </summary>
+    public class XScreen : IDisposable
+    {
+        readonly List<Process> started = new List<Process>();
+        readonly string display;
+        readonly int toolTimeoutMs;
+        readonly string settle;
+        readonly int shownWaitMs;
+        public readonly string Dir = Run.NewDir();
+
+        public XScreen(int toolTimeoutMs, string settle, int shownWaitMs)
+        {
+            this.toolTimeoutMs = toolTimeoutMs;
+            this.settle = settle;
+            this.shownWaitMs = shownWaitMs;
+            display = ":" + Start("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp").StandardOutput.ReadLine().Trim();
+        }
+
+        public Process Start(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args)
+            {
+                WorkingDirectory = Dir, UseShellExecute = false,
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            if (display != null) psi.EnvironmentVariables["DISPLAY"] = display;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var p = Process.Start(psi);
+            started.Add(p);
+            return p;
+        }
+
+        public string Tool(string file, string args)
+        {
+            var p = Start(file, args);
+            var output = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(toolTimeoutMs)) p.Kill();
+            return output.Result;
+        }
+
+        /// <summary>xdotool on the window named TITLE (%1).</summary>
+        public string On(string title, string commands) => Tool("xdotool", "search --sync --onlyvisible --name \"^" + title + "$\" sleep " + settle + " " + commands);
+
+        public bool Shown(string title, bool shown = true)
+        {
+            for (int i = 0; i < shownWaitMs / 200 && (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") != shown; i++) System.Threading.Thread.Sleep(200);
+            return (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") == shown;
+        }
+
+        public void Dispose()
+        {
+            foreach (var p in started.AsEnumerable().Reverse()) { try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { } }
         }
     }
 }
