@@ -93,6 +93,8 @@ namespace Branoria.Tests
         {
             var dir = Project("\"matisse.C.build.enableLto\": true, \"matisse.C.build.removeUnusedFunctions\": true,"
                 + " \"matisse.C.build.libraryPath\": [\"libs\"], \"matisse.C.build.libraryFiles\": [\"libtwice.a\"]");
+            // A multiplication that the compiler cannot fold: llc must build for the CPU with the multiplier.
+            File.WriteAllText(Path.Combine(dir, "src/add.c"), "#include \"add.h\"\nvolatile int m = 7, n = 9;\nint add(int a, int b) { return a + b + m * n; }\n");
             var r = Run.Program("mtmake.exe", "", dir);
             Assert.True(r.ExitCode == 0, r.ToString());
             var script = Read(dir, "build.ninja");
