@@ -84,14 +84,14 @@ namespace Branoria.Tests
             public Debugger(Screen s)
             {
                 File.WriteAllText(Path.Combine(s.Dir, "t.c"), "int main(void) { return 0; }\n");
-                Assert.Equal(0, Run.Program("mtcc.exe", "-o t t.c", s.Dir).ExitCode);
+                Assert.Equal(0, Run.Program("mtcc.exe", "-g -o t t.c", s.Dir).ExitCode);
                 int port = Run.FreePort();
-                p = s.Start("mono", "--debug \"" + Path.Combine(Run.Bin, "sylatia.exe") + "\" --interpreter=mi --sim-mode=true --data-size=8 " +
+                p = s.Start("mono", "--debug \"" + Path.Combine(Run.Bin, "sylatia.exe") + "\" --interpreter=mi --sim-mode=true --data-size=2 " +
                                     $"--debug-port={port} --show-peripheral-window=true --peripheral-window-setting=pw.ini");
             }
 
-            /// <summary>Sends an MI command and returns its result record.</summary>
-            public string Mi(string command)
+            /// <summary>Sends an MI command and returns its result record (or the first line starting with UNTIL).</summary>
+            public string Mi(string command, string until = "^")
             {
                 p.StandardInput.WriteLine(command);
                 while (true)
@@ -99,7 +99,7 @@ namespace Branoria.Tests
                     var line = p.StandardOutput.ReadLineAsync();
                     Assert.True(line.Wait(30000), "no answer to " + command + "\n" + Log);
                     Log.AppendLine(line.Result);
-                    if (line.Result == null || line.Result.StartsWith("^")) return line.Result;
+                    if (line.Result == null || line.Result.StartsWith(until)) return line.Result;
                 }
             }
 
@@ -131,6 +131,8 @@ namespace Branoria.Tests
                 var d = new Debugger(s);
                 d.Mi("-file-exec-and-symbols t.elf");
                 Assert.True(s.Shown("PeripheralWindow"));
+                d.Mi("-break-insert main");
+                Assert.Contains("reason=\"breakpoint-hit\"", d.Mi("-exec-run", "*stopped"));
                 foreach (var write in new[] { "0x9600 1 0x05", "0x9602 1 0x01", "0x9603 1 0x74" }) d.Mi("-data-write-memory " + write);
                 s.Click(300, 14);                           // Reload
                 s.Click(100, 80);                           // PMODE, shown in the description box
