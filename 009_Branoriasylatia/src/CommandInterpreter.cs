@@ -280,10 +280,14 @@ namespace Branoria.sylatia {
             }
 
             // Stdin is read on a background task and queued. At end of input ReadLine returns
-            // null, and that null is what breaks the main loop below.
+            // null, and that null, queued once, is what breaks the main loop below.
             Task.Run(() => {
                 while (ContinueInterpret) {
-                    AddCommandLine(input.ReadLine());
+                    var line = input.ReadLine();
+                    AddCommandLine(line);
+                    if (line == null) {
+                        break;
+                    }
                 }
             });
 

@@ -115,13 +115,13 @@ namespace Branoria.Tests
             throw new TimeoutException("waiting for " + pattern + "\n" + Log);
         }
 
-        /// <summary>Sends LINE, then returns the output up to the line matching UNTIL.</summary>
+        /// <summary>Sends LINE, then returns the output up to the line matching UNTIL (no wait when null).</summary>
         public string Send(string line, string until)
         {
             lock (Log) Log.AppendLine("> " + line);
             p.StandardInput.WriteLine(line);
             p.StandardInput.Flush();
-            return WaitFor(until);
+            return until == null ? null : WaitFor(until);
         }
 
         /// <summary>Closes stdin and waits for the end; returns the exit code.</summary>

@@ -159,6 +159,11 @@ namespace Branoria.Tests
             var proxy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
             proxy.Start();
             System.Threading.Tasks.Task.Run(() => { try { while (true) proxy.AcceptTcpClient().Close(); } catch (Exception) { } });
+            using (var mi = new Mi($"--sim-mode=false --mtproxy-port={port} --debug-port=0"))
+            {
+                mi.S.Send("-file-exec-and-symbols prog.elf\n-gdb-exit", null);
+                Assert.Equal(255, mi.S.Close(5000));       // input ends after -gdb-exit: the process ends as in the simulator
+            }
             using (var mi = new Mi($"--sim-mode=false --mtproxy-port={port} --debug-port=0 --debug-clock=400kHz"))
             {
                 Assert.Contains("^done", mi.Cmd("-file-exec-and-symbols prog.elf"));
