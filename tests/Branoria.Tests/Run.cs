@@ -191,8 +191,11 @@ namespace Branoria.Tests
 
         public bool Shown(string title, bool shown = true)
         {
-            for (int i = 0; i < shownWaitMs / 200 && (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") != shown; i++) System.Threading.Thread.Sleep(200);
-            return (Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "") == shown;
+            for (int i = 0; ; i++, System.Threading.Thread.Sleep(200))
+            {
+                bool visible = Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim() != "";
+                if (visible == shown || i >= shownWaitMs / 200) return visible == shown;
+            }
         }
 
         public void Dispose()
