@@ -350,10 +350,9 @@ namespace Branoria.PeripheralsItem
         {
             // Only the "[%s]" token is removed; for example "CH[%s]" becomes "CH".
             registerName  = registerName.Replace("[%s]", "");
-            // The size is multiplied by dimIncrement and dim, so a size of 8 with dimIncrement 4
-            // and dim 3 gives 96. This product treats the size as bits and dimIncrement as a bit
-            // step, even though it reads dimIncrement from the file.
-            registerSize  = registerSize * dimIncrement * dim;
+            // The size is dimIncrement bytes times 8 times dim, so dimIncrement 4 and dim 3 gives
+            // 96 bits. dimIncrement is read from the file as a byte step.
+            registerSize  = dimIncrement * 8 * dim;
             register      = new Register(registerName, registerDescription, addressOffset, 
                                         registerSize, access, writeOrder);
             return register;
@@ -418,10 +417,10 @@ namespace Branoria.PeripheralsItem
                                                                   .Select(m => int.Parse(m.Value))
                                                                   .ToArray();
 
-            // Shift = dim × registerSize × dimIncrement, where dim here is the element index. For
+            // Shift = dim × dimIncrement × 8, where dim here is the element index. For
             // "[3:0]" with registerSize 8, index 2 and increment 1, the shift is 16 and the result
             // is "[19:16]".
-            int[] calcResult     = matchingResult.Select(i => i + (dim * registerSize * dimIncrement)).ToArray();
+            int[] calcResult     = matchingResult.Select(i => i + (dim * dimIncrement * 8)).ToArray();
             // The result uses the "[msb:lsb]" form that OutputBitRangeSize expects to parse.
             return string.Format("[{0}:{1}]", calcResult[0], calcResult[1]);
         }
