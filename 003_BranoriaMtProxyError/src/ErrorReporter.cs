@@ -240,6 +240,7 @@ namespace Branoria.MtProxy.Error
 			SamplingData	errorData = new SamplingData();
 
 			errorData.ErrorCode = (uint)errorCode;
+			errorData.ErroReportNumber = _errorReportNumber++;
 
 			return errorData;
 		}
