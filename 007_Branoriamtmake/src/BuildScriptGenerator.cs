@@ -105,17 +105,17 @@ namespace Branoria.mtmake {
         compileOption.Append(string.Join(" ", settings.AdditionalCompileOptions));
       }
       // Only the quoted spelling is checked as already present.
-      if (settings.RemoveUnusedFunctions && !settings.AdditionalCompileOptions.Contains("\"-ffunction-sections\"")) {
+      if (settings.RemoveUnusedFunctions && settings.AdditionalCompileOptions?.Contains("\"-ffunction-sections\"") != true) {
         compileOption.Append(" \"-ffunction-sections\"");
       }
-      if (settings.RemoveUnusedVariables && !settings.AdditionalCompileOptions.Contains("\"-fdata-sections\"")) {
+      if (settings.RemoveUnusedVariables && settings.AdditionalCompileOptions?.Contains("\"-fdata-sections\"") != true) {
         compileOption.Append(" \"-fdata-sections\"");
       }
       if (settings.EnableC99CompliantDiagnostics) {
         foreach (var opt in c99CompliantDiagnosticsOptions) {
           var quotedOpt = "\"" + opt + "\"";
-          if (!settings.AdditionalCompileOptions.Contains(quotedOpt)
-              && !settings.AdditionalCompileOptions.Contains(opt)) {
+          if (settings.AdditionalCompileOptions?.Contains(quotedOpt) != true
+              && settings.AdditionalCompileOptions?.Contains(opt) != true) {
             compileOption.Append(" " + quotedOpt);
           }
         }
@@ -170,7 +170,7 @@ namespace Branoria.mtmake {
       }
 
       if (settings.RemoveUnusedFunctions || settings.RemoveUnusedVariables) {
-        if (!settings.AdditionalLinkerOptions.Contains("--gc-sections")) {
+        if (settings.AdditionalLinkerOptions?.Contains("--gc-sections") != true) {
           linkOption.Append(",--gc-sections");
         }
       }
@@ -296,10 +296,10 @@ namespace Branoria.mtmake {
 
     /// <summary>
     /// Ninja escapes a space in a path as "$ ", e.g. "my dir/a.c" becomes "my$ dir/a.c". Without
-    /// it, ninja would split the path into two.
+    /// it, ninja would split the path into two. A colon is likewise escaped as "$:".
     /// </summary>
     protected static string EscapeSpace(string str) {
-      return str.Replace(" ", "$ ");
+      return str.Replace(" ", "$ ").Replace(":", "$:");
     }
   }
 }
