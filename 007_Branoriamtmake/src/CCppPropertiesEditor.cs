@@ -86,7 +86,7 @@ namespace Branoria.mtmake {
           DELIM = "";
         }
 
-        updatedContents.Add(string.Format("{0}{0}{0}\"{1}\"{2}", INDENT, It, DELIM));
+        updatedContents.Add(string.Format("{0}{0}{0}{1}{2}", INDENT, JsonConvert.ToString(It), DELIM));
       }
     }
 
@@ -107,7 +107,7 @@ namespace Branoria.mtmake {
           DELIM = "";
         }
 
-        updatedContents.Add(string.Format("{0}{0}{0}\"{1}\"{2}", INDENT, Df, DELIM));
+        updatedContents.Add(string.Format("{0}{0}{0}{1}{2}", INDENT, JsonConvert.ToString(Df), DELIM));
       }
     }
 
