@@ -26,6 +26,7 @@ namespace Branoria.mtmake {
       }
       catch (Exception e) {
         Util.ErrorReport(e.StackTrace);
+        options.ExtraOptions = new List<string>();
       }
 
       return options;
