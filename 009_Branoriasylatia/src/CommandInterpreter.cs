@@ -65,10 +65,13 @@ namespace Branoria.sylatia {
             return true;
         }
 
+        private static HandlerRoutine _ctrlHandler;
+
         private void InitProgram() {
-            // The delegate is passed to native code without being kept in a field here, so nothing
-            // in this class stops it from being collected while it is still registered.
-            SetConsoleCtrlHandler(new HandlerRoutine(ConsoleCtrlCheck), true);
+            // The delegate is kept in a static field so that it is not collected while it is
+            // still registered with native code.
+            _ctrlHandler = new HandlerRoutine(ConsoleCtrlCheck);
+            SetConsoleCtrlHandler(_ctrlHandler, true);
         }
 
         private void CloseMemoryWindow() {
