@@ -17,10 +17,17 @@ namespace Branoria.sylatia.Commands.Console
         public override void Execute(DebugContext context, int tokenNum, string command,
             CommandResponseQueue commandResponseQueue)
         {
-            // Both words come from splitting on single spaces, so "set x" with no value throws
-            // IndexOutOfRangeException, and a value containing spaces keeps only its first word.
-            string firstArg = this.BackReference[1].Split(' ')[0];
-            string secondArg = this.BackReference[1].Split(' ')[1];
+            // The name is the first word; the value is the rest after any run of whitespace.
+            // A name with no value gets an error result.
+            Match argMatch = Regex.Match(this.BackReference[1].Trim(), @"^(\S+)\s+(.+)$");
+            if (!argMatch.Success)
+            {
+                this.AddErrorResponse(tokenNum, commandResponseQueue,
+                    "Argument required (expression to compute).");
+                return;
+            }
+            string firstArg = argMatch.Groups[1].Value;
+            string secondArg = argMatch.Groups[2].Value;
             context.Environment[firstArg] = secondArg;
             // The change is announced as an async notification before the done record, so the IDE
             // sees the new value first.
