@@ -353,6 +353,7 @@ namespace Branoria.sylatia.Commands.Mi
                             this.AddErrorResponse(tokenNum, commandResponseQueue,
                                 string.Format(@"No line {0} in file \""{1}\"".", line, src));
                         }
+                        bp = null;
                     }
                 }
                 else if (FileFuncRegex.IsMatch(arg0))
@@ -366,6 +367,7 @@ namespace Branoria.sylatia.Commands.Mi
                     {
                         this.AddErrorResponse(tokenNum, commandResponseQueue,
                             string.Format("Function \\\"{0}\\\" not defined.", funcName));
+                        bp = null;
                     }
                 }
                 else
@@ -420,8 +422,11 @@ namespace Branoria.sylatia.Commands.Mi
             {
                 builder.AppendFormat("{{pc=\"0x{0:x8}\",line=\"{1}\"}},", e.Address, e.Line);
             }
-            // Drops the trailing comma; with no lines it removes the '[' instead, giving "lines]".
-            builder.Remove(builder.Length - 1, 1);
+            // Drops the trailing comma, if any.
+            if (builder[builder.Length - 1] == ',')
+            {
+                builder.Remove(builder.Length - 1, 1);
+            }
             builder.Append("]");
             return builder.ToString();
         }
@@ -526,7 +531,7 @@ namespace Branoria.sylatia.Commands.Mi
             if (firstArg == Constants.DefaultThreadGroup)
             {
                 this.AddDoneResponse(tokenNum, commandResponseQueue,
-                    string.Format(@"threads=[{{id=""{0}"",target-id=""{1}"",{2},state=""stopped""}}],current-thread-id=""{3}""}}]",
+                    string.Format(@"threads=[{{id=""{0}"",target-id=""{1}"",{2},state=""stopped""}}],current-thread-id=""{3}""",
                         Constants.DefaultThreadId, Constants.ThreadName, context.GetThreadFrameString(), Constants.DefaultThreadId));
             }
             else if (firstArg == "--available")
@@ -798,13 +803,13 @@ namespace Branoria.sylatia.Commands.Mi
         {
             string name = this.BackReference[1];
             string value = this.BackReference[2];
-            // The assignment is attempted before the register check, so a register name can get
-            // both an error record and a done record.
-            string response = context.AssignVariable(name, value);
+            // Register names are rejected before any assignment is attempted.
             if (name.Contains(Constants.RegisterMark))
             {
                 this.AddErrorResponse(tokenNum, commandResponseQueue, "register assign not supported");
+                return;
             }
+            string response = context.AssignVariable(name, value);
             if (response != null)
             {
                 this.AddDoneResponse(tokenNum, commandResponseQueue, string.Format("value=\"{0}\"", response));
