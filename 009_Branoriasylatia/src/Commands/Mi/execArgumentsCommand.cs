@@ -41,9 +41,9 @@ namespace Branoria.sylatia.Commands.Mi
             // The argument string is kept in Environment exactly as received; the regex drops only
             // the leading whitespace.
             context.Environment["args"] = BackReference[1];
-            // The value goes between quotes without escaping, so a double quote in the arguments
-            // ends up in the notification as it is.
-            commandResponseQueue.Add(String.Format(@"=cmd-param-changed,param=""args"",value=""{0}""", BackReference[1]));
+            // The value goes between quotes with backslashes and double quotes escaped, as an MI
+            // c-string requires.
+            commandResponseQueue.Add(String.Format(@"=cmd-param-changed,param=""args"",value=""{0}""", BackReference[1].Replace("\\", "\\\\").Replace("\"", "\\\"")));
             // The cmd-param-changed notification is queued before done, so the client sees the
             // change first.
             AddDoneResponse(tokenNum, commandResponseQueue);
