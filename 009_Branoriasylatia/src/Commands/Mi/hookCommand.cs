@@ -11,7 +11,7 @@ namespace Branoria.sylatia.Commands.Mi
         /// <summary>
         /// Regex object for hook command.
         /// </summary>
-        private static Regex CommandRegex = new Regex(@"^-hook\s+(.+)\s+(.+)");
+        private static Regex CommandRegex = new Regex(@"^-hook\s+(\S+)\s+(.+)");
 
         /// <summary>
         /// Get Regex object for that class.
