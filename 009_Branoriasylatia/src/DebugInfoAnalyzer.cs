@@ -498,14 +498,15 @@ namespace Branoria.sylatia
 
         public IEnumerable<DebugInfoDIE> GetParameterDies(uint pc, string funcName)
         {
-            // GetFuncInfoDie returns null when no function covers pc, and this line then throws
-            // NullReferenceException.
-            return GetFuncInfoDie(pc, funcName).DIES.Where(die => die.Tag == DIETag.formal_parameter);
+            // GetFuncInfoDie returns null when no function covers pc, and an empty sequence is
+            // returned then.
+            return GetFuncInfoDie(pc, funcName)?.DIES.Where(die => die.Tag == DIETag.formal_parameter) ?? Enumerable.Empty<DebugInfoDIE>();
         }
 
         public IEnumerable<DebugInfoDIE> GetLocalVariableDies(uint pc, string funcName)
         {
             DebugInfoDIE funcInfo = GetFuncInfoDie(pc, funcName);
+            if (funcInfo == null) { return Enumerable.Empty<DebugInfoDIE>(); }
             IEnumerable<DebugInfoDIE> variableDIEs = funcInfo.DIES.Where(die => (die.Tag == DIETag.variable) && !die.Artificial);
 
             // lexical_block（括弧内）の変数もピックアップし、関数直下の変数と合わせて返す
@@ -581,7 +582,7 @@ namespace Branoria.sylatia
 
         public bool IsDebuggableAddress(uint address)
         {
-            return FuncDies().Any(f => f.Location.LocationRangeList.IsInRange(address));
+            return FuncDies().Any(f => (f.Location.LocationRangeList != null) && f.Location.LocationRangeList.IsInRange(address));
         }
 
         public IEnumerable<DebugLineElement> GetBreakableDebugLines(ulong fileId)
