@@ -39,7 +39,7 @@ namespace Branoria.sylatia
 
         /// <summary>
         /// Blocks until the child exits; only standard output is collected, one entry per line.
-        /// Standard error is redirected but never read.
+        /// Standard error is redirected and discarded.
         /// </summary>
         public static int StartProcessAndGetStdout(string exePath, string arg, out List<string> stdouts)
         {
@@ -57,6 +57,7 @@ namespace Branoria.sylatia
             Process process = new Process();
             process.StartInfo = startInfo;
             process.Start();
+            process.BeginErrorReadLine();
             System.Threading.Thread.Sleep(1);
             while ((stdout = process.StandardOutput.ReadLine()) != null)
             {
