@@ -32,7 +32,7 @@ namespace Branoria.sylatia
             for (var i = 0; i < Constants.PointerSize; i++)
             {
                 // Bytes are assembled little-endian.
-                derefedValue += derefedBytes[i] << (i * 8);
+                derefedValue += (long)derefedBytes[i] << (i * 8);
             }
 
 
