@@ -23,7 +23,7 @@ namespace Branoria.sylatia
             {
                 // A null byte here would throw, so optimized-out bytes must not reach this loop.
                 byte val = (byte)list[i];
-                res += val << (8 * i);
+                res += (long)val << (8 * i);
             }
 
             return res;
@@ -93,7 +93,7 @@ namespace Branoria.sylatia
                     MtsimWrapper.MtsimGetMemoryValue((uint)temp.Address, (int)temp.PieceSize, bytes);
                     for (var i = 0; i < temp.PieceSize; i++)
                     {
-                        temp.Value |= bytes[i] << (8 * i);
+                        temp.Value |= (long)bytes[i] << (8 * i);
                     }
                 }
                 expr2.Value |= temp.Value << (int)byteCount * 8;

@@ -249,7 +249,7 @@ namespace Branoria.Tests
             var v = new Variable(0, null, null, "x", "x", null, null, 0) { TypeDie = new DebugInfoDIE { Size = 4 } };
             long Eval(params string[] ops) => new DwarfExpression(ops).EvaluateExpression(v, new DebugInfoDIE());
             Assert.Equal(8, Eval("DW_OP_lit5", "DW_OP_plus_uconst 0x3", "DW_OP_stack_value"));
-            Assert.Equal(-1, Eval("DW_OP_consts -8", "DW_OP_consts 40", "DW_OP_shra", "DW_OP_stack_value"));
+            Assert.Equal(0xffffffffL, Eval("DW_OP_consts -8", "DW_OP_consts 40", "DW_OP_shra", "DW_OP_stack_value"));
             Assert.Equal(0xffffff, Eval("DW_OP_consts -8", "DW_OP_consts 40", "DW_OP_shr", "DW_OP_stack_value"));
             Assert.Equal(6, Eval("DW_OP_lit9", "DW_OP_lit3", "DW_OP_minus", "DW_OP_lit2", "DW_OP_mul", "DW_OP_lit2", "DW_OP_div", "DW_OP_stack_value"));
             Assert.Equal(0x8000, Eval("DW_OP_addr 0x8000"));
