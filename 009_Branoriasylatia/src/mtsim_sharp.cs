@@ -219,7 +219,7 @@ namespace Branoria.sylatia
         [DllImport("mtsim-dll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern uint MtsimGetReturnAddress();
 
-        [DllImport("mtsim-dll.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MtsimIsCall")]
+        [DllImport("mtsim-dll.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MtsimIsAdiR4")]
         public static extern int MtsimIsAdiR4(uint address);
 
         [DllImport("mtsim-dll.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MtsimDisassemble")]
