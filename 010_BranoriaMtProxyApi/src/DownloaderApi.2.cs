@@ -648,7 +648,7 @@ namespace Branoria.MtProxy.Api {
                 for (uint i = 0; i < count;) {
                     var readCount = (count - i < 64) ? (count - i) : 64;
 
-                    var status = UsbDebugInterface.ReadBuffer(data, i, readCount);
+                    var status = UsbDebugInterface.ReadBuffer(data, offset + i, readCount);
                     if (status != (int)UsbDebugErrorCode.NO_ERROR) {
                         throw new MtProxyApiException("UsbDebugReadBuffer failed.", ErrorCode.DebugIfError);
                     }
