@@ -431,9 +431,9 @@ namespace Branoria.MtProxy.Api
             // タイムアウトは仮決め
             // 下位16bit：ポーリング成功実行シーケンス番号  上位16bit：ポーリングタイムアウト[ms]
             uint timeout = 5;
-            // The upper 16 bits carry the timeout and the lower bits carry the full Address
-            // argument. For example, timeout 5 with address 0x0012 gives 0x00050012.
-            packet.AdditionalUserData = timeout << 16 | args[(int)Parameter.Address];
+            // The upper 16 bits carry the timeout and the lower 16 bits carry the low 16 bits of
+            // the Address argument. For example, timeout 5 with address 0x0012 gives 0x00050012.
+            packet.AdditionalUserData = timeout << 16 | (args[(int)Parameter.Address] & 0xFFFF);
 
             var batchCommands = new List<BatchCommand>();
             // An address of 0x10000 or more selects raw addressing. Only bit 0x80 of Command2
