@@ -3,6 +3,7 @@ using Branoria.Shared;
 using Branoria.RapidScope.Plugin;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -56,7 +57,7 @@ namespace Branoria.MtLoader.Application
                 if (TryGetStringParameter(key, out string value, string.Empty) && !string.IsNullOrEmpty(value))
                 {
                     Match mc = Regex.Match(value, @"(\d+(\.\d+)?)(Hz|kHz|MHz)");
-                    double.TryParse(mc.Groups[1].Value, out clock);
+                    double.TryParse(mc.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out clock);
                     var unit = mc.Groups[3].Value;
                     if (unit == "kHz") clock *= 1000;
                     if (unit == "MHz") clock *= 1000000;
