@@ -85,7 +85,7 @@ namespace Branoria.Shared
 
                 if (!String.IsNullOrEmpty(name))
                 {
-                    Named.Add(name.ToUpper(), string.Empty);
+                    Named.Add(name, string.Empty);
                 }
             }
             else
