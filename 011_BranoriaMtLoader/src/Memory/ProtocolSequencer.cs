@@ -215,7 +215,7 @@ namespace Branoria.MtLoader.Memory
                             ParseResponse(sequences.GetRange(i + 1, sequences[i].SequenceInLoop), response, readBuffer);
                             // Stops when the response or the write data runs out, the same way
                             // Prepare shortened the loop count.
-                            if (response.Position >= response.Length || (data.Length > 0 && data.Position >= data.Length))
+                            if (readBuffer.Length >= SizeToRead || response.Position >= response.Length || (data.Length > 0 && data.Position >= data.Length))
                             {
                                 break;
                             }
