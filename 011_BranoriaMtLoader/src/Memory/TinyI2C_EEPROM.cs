@@ -100,6 +100,8 @@ namespace Branoria.MtLoader.Memory
 					throw new IOException("Target error in writing");
 				if ((readBuffer[0] & 0x30) != 0)
 					throw new IOException("I2C error in writing");
+				// Pause after this page write so the chip can finish before the next write starts.
+				Thread.Sleep(10);
 			}
 		}
 
