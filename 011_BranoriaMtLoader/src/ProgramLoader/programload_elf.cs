@@ -217,8 +217,9 @@ namespace Branoria.MtLoader.ProgramLoader
                     throw new IOException();
                 }
                 var programHeader = new ElfProgramHeader(buffer, fileHeader);
-                // Segments with no file bytes, which only reserve memory, are skipped.
-                if (programHeader.p_filesz > 0)
+                // Only loadable segments (type 1) are read; those with no file bytes, which only
+                // reserve memory, are skipped.
+                if (programHeader.p_type == 1 && programHeader.p_filesz > 0)
                 {
                     // The size is cast to int, so a segment of 2 GB or more cannot be represented
                     // here.
