@@ -31,10 +31,10 @@ namespace Branoria.RapidScope.FpgaCom
             {
                 try
                 {
-                    startPosition = GetStartPosition(data, (int)numData, (int)MainLoopData.Size, MainLoopData.StartMark);
-                    // Drops the records that are cut off before the start. For start 5, (5-1)/16+1
+                    startPosition = GetStartPosition(data, (int)(numData * MainLoopData.Size), (int)MainLoopData.Size, MainLoopData.StartMark);
+                    // Drops the records that are cut off before the start. For start 5, (5+15)/16
                     // = 1 record is removed; a start of 0 gives 0, so nothing is removed.
-                    numData -= (uint)((startPosition - 1) / MainLoopData.Size + 1);
+                    numData -= (uint)((startPosition + MainLoopData.Size - 1) / MainLoopData.Size);
                 }
                 catch (FpgaDataBrokenException)
                 {
