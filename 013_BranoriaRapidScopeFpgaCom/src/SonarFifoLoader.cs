@@ -33,13 +33,12 @@ namespace Branoria.RapidScope.FpgaCom
             uint numLoopData;
             if (packet.AddrEnd < packet.AddrReadPoint)
             {
-                // In the wrapped case, unlike the normal loader, the count has no +1 on SramCapa,
-                // and the straight case measures from AddrStart, not AddrReadPoint.
+                // In the wrapped case, unlike the normal loader, the count has no +1 on SramCapa.
                 numLoopData = (packet.SramCapa - packet.AddrReadPoint + packet.AddrEnd) / 4;
             }
             else
             {
-                numLoopData = (packet.AddrEnd - packet.AddrStart) / 4;
+                numLoopData = (packet.AddrEnd - packet.AddrReadPoint) / 4;
             }
 
             // Capped at 116 samples, which is 464 bytes and exactly fills the first layout's
