@@ -36,7 +36,7 @@ namespace Branoria.RapidScope.FpgaCom
             }
             else
             {
-                numData = packet.AddrEnd - packet.AddrStart;
+                numData = packet.AddrEnd - packet.AddrReadPoint;
                 numData /= 4;
             }
             // Caps the count at 116 samples per frame, 464 bytes.
