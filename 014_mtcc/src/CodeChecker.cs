@@ -240,7 +240,7 @@ namespace mtcc {
             var subprogramRegex = new System.Text.RegularExpressions.Regex(@"Subprogram\(name: ""(.+?)"",.*file: !(\d+),.*line: (\d+),.*type: !(\d+)");
             var subroutineTypeRegex = new System.Text.RegularExpressions.Regex(@"SubroutineType\(types: !(\d+)");
             var fnVariableRegex = new System.Text.RegularExpressions.Regex(@"!{(.+)}");
-            var locationRegex = new System.Text.RegularExpressions.Regex(@"Location\(line: (\d+),.*column: (\d+),.*scope: !(\d+)");
+            var locationRegex = new System.Text.RegularExpressions.Regex(@"Location\(line: (\d+),(?:.*column: (\d+),)?.*scope: !(\d+)");
             var lexicalBlockRegex = new System.Text.RegularExpressions.Regex(@"distinct.*file: !(\d+),.*line: (\d+)");
             var floatRegex = new System.Text.RegularExpressions.Regex(@"float|double");
             var longRegex = new System.Text.RegularExpressions.Regex(@"long\slong");
@@ -354,7 +354,7 @@ namespace mtcc {
                     }
                     else if (locationMatch.Success) {
                         attr.Line = int.Parse(locationMatch.Groups[1].Value);
-                        attr.Column = int.Parse(locationMatch.Groups[2].Value);
+                        attr.Column = locationMatch.Groups[2].Success ? int.Parse(locationMatch.Groups[2].Value) : 0;
                         attr.TypeNum.Add(int.Parse(locationMatch.Groups[3].Value));
                     }
                     else if (lexicalBlockMatch.Success) {
