@@ -126,9 +126,9 @@ namespace mtcc
             {
                 _extraCompilerArgs = options.Parse(args);
 
-                // Any remaining argument containing "-E" turns on preprocess mode, so a longer
-                // option holding that text also does.
-                _eFlag = _extraCompilerArgs.Any(arg => arg.Contains("-E"));
+                // A remaining argument equal to "-E" turns on preprocess mode; longer options or
+                // paths holding that text do not.
+                _eFlag = _extraCompilerArgs.Any(arg => arg == "-E");
                 _macroCheckMode = _eFlag && string.IsNullOrEmpty(_finalOutputFile);
 
                 _emitLlvm = _extraCompilerArgs.Any(v => v == "-emit-llvm");
