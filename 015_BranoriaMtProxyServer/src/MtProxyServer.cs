@@ -26,6 +26,7 @@ namespace Branoria.MtProxy.Server
 		private bool disposedValue;
 		private readonly BitRateCounter _sendBitRateCounter = new BitRateCounter();
 		private readonly BitRateCounter _receiveBitRateCounter = new BitRateCounter();
+		private TcpListener _listener;
 
 		/// <summary>
 		/// Shared by the single and special request handlers; concurrent connections write into the
@@ -84,6 +85,7 @@ namespace Branoria.MtProxy.Server
 		private async Task Run(IPEndPoint end)
 		{
 			TcpListener listener = new TcpListener(end);
+			this._listener = listener;
 			// Up to 1000 pending connections may queue before the operating system refuses new
 			// ones.
 			listener.Start(1000);
@@ -179,8 +181,9 @@ namespace Branoria.MtProxy.Server
 					length = await FillWithTimeout(networkStream, buffer, 1000).ConfigureAwait(false);
 				} while (0 < length);
 
-				// Reached also after a one-second timeout, in which case length is 0 while the
-				// buffer still holds the data.
+				// Reached also after a one-second timeout, which leaves length at 0, so it is set to
+				// the accumulated size here too.
+				length = totalStreamSize;
 				buffer = largeBuffer.ToArray();
 			}
 			else
@@ -459,6 +462,11 @@ namespace Branoria.MtProxy.Server
 				{
 					// Stops the accept loop; connections already open are not closed.
 					this.IsRunning = false;
+					TcpListener listener = this._listener;
+					if (listener != null)
+					{
+						listener.Stop();
+					}
 				}
 
 				this.disposedValue = true;
