@@ -88,8 +88,12 @@ namespace mtld
             {
                 String line;
                 // Skips everything up to the section header; if the section never appears,
-                // ReadLine returns null and IsMatch throws.
-                while (!filter1.IsMatch(line = reader.ReadLine())) { }
+                // the table is empty.
+                while ((line = reader.ReadLine()) != null && !filter1.IsMatch(line)) { }
+                if (line == null)
+                {
+                    return table;
+                }
 
                 Match m1 = filter1.Match(line);
                 // The section address and size are read here but not used further.
@@ -110,11 +114,6 @@ namespace mtld
                     {
                         UInt32 thisValue_int = Convert.ToUInt32(m3.Groups[1].Value, 16);
                         address2 = Convert.ToUInt32(m3.Groups[2].Value, 16);
-                        prefix = m3.Groups[3].Value;
-
-                        // An input-section line gives the start and size, so their sum is where
-                        // that input section ends, e.g. 0xffff00 + 0x34 = 0xffff34.
-                        thisAddress = thisValue_int + address2;
 
                         // A pending variable is closed at the end of its input section rather than
                         // at the next symbol.
@@ -131,6 +130,12 @@ namespace mtld
                             // clear
                             lastAddress = 0;
                         }
+
+                        prefix = m3.Groups[3].Value;
+
+                        // An input-section line gives the start and size, so their sum is where
+                        // that input section ends, e.g. 0xffff00 + 0x34 = 0xffff34.
+                        thisAddress = thisValue_int + address2;
                     }
 
                     Match m4 = filter4.Match(line);
@@ -161,13 +166,12 @@ namespace mtld
                     if (filter2.IsMatch(line))
                     {
                         // detect section end
-                        if (lastVariableName == null)
+                        if (lastVariableName == null || lastAddress == 0)
                         {
                             break;
                         }
 
-                        // If the pending entry was already closed, lastAddress is 0 and this adds
-                        // a row for that variable again with a size measured from address 0.
+                        // The pending entry runs to the end of the last input section.
                         UInt32 thisSize = thisAddress - lastAddress;
 
                         table.Add(new string[] {
