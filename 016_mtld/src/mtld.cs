@@ -99,9 +99,9 @@ namespace mtld
                 // Only arguments ending in ".o" count as input files; archives and other files
                 // pass on with the other linker arguments.
                 _inputFiles = _extraLinkerArgs.Where(arg => arg.EndsWith(".o")).ToList();
-                _extraLinkerArgs = _extraLinkerArgs.Except(_inputFiles).ToList();
-                // Quotes are added after the Except above so the names still compare equal to the
-                // raw arguments.
+                _extraLinkerArgs = _extraLinkerArgs.Where(arg => !arg.EndsWith(".o")).ToList();
+                // Quotes are added after the filtering above, once the input files are separated
+                // from the raw arguments.
                 _inputFiles = _inputFiles.Select(f => $"\"{f}\"").ToList();
 
                 // show version and exit
