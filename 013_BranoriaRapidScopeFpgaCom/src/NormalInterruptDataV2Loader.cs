@@ -22,8 +22,7 @@ namespace Branoria.RapidScope.FpgaCom
         {
             for (var i = 0; i < numStructs; ++i)
             {
-                // Entries are stepped 19 bytes apart, not 18.
-                Load(data.GetRange(i * InterruptResponseData.Size, InterruptResponseData.Size), ref st[i]);
+                Load(data.GetRange(i * InterruptResponseDataV2.RequireedSize, InterruptResponseDataV2.RequireedSize), ref st[i]);
             }
         }
     }
