@@ -30,9 +30,11 @@ namespace Branoria.sylatia.Commands.Console
             string secondArg = argMatch.Groups[2].Value;
             context.Environment[firstArg] = secondArg;
             // The change is announced as an async notification before the done record, so the IDE
-            // sees the new value first.
+            // sees the new value first. Backslashes and double quotes in the value are escaped, as
+            // an MI c-string requires.
             commandResponseQueue.Add(
-                string.Format(@"=cmd-param-changed,param=""{0}"",value=""{1}""", firstArg, secondArg));
+                string.Format(@"=cmd-param-changed,param=""{0}"",value=""{1}""", firstArg,
+                    secondArg.Replace("\\", "\\\\").Replace("\"", "\\\"")));
             this.AddDoneResponse(tokenNum, commandResponseQueue);
         }
     }
