@@ -282,12 +282,13 @@ namespace Branoria.RapidScope.Lsi
             var process = new Process();
             process.StartInfo = psInfo;
             process.Start();
+            process.BeginErrorReadLine();
 
 			Thread.Sleep(1);
 
             string stdout;
             // Stdout is read to the end before WaitForExit, so a full output pipe cannot stall the
-            // child. Stderr is redirected but never read.
+            // child. Stderr is redirected and discarded.
             while ((stdout = process.StandardOutput.ReadLine()) != null) {
                 stdouts.Add(stdout);
             }
