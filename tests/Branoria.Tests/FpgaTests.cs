@@ -361,6 +361,11 @@ namespace Branoria.Tests
             // A record's data is its size bytes from its offset.
             Assert.Equal(new[] { "1:16:BBCC", "2:32:1020304" }, packets[0].MainLoopDataList.Select(d => d.Ch + ":" + d.TimeCount + ":" + d.Data.ToString("X")));
 
+            // After an overflow, records that begin at the frame's first byte are all kept.
+            var overflow = Frame(1, 0, 0, new byte[] { 0x55, 1, 0, 0, 0, 1, 1, 0, 7, 0, 0, 0, 0, 0, 0, 0 }, new byte[] { 0x55, 2, 0, 0, 0, 1, 1, 0, 8, 0, 0, 0, 0, 0, 0, 0 });
+            overflow[27] = 1;
+            Assert.Equal(new uint[] { 7, 8 }, Load(overflow)[0].MainLoopDataList.Select(d => d.Data));
+
             var broken = Frame(1, 0, 0);
             broken[509] = 0;
             Assert.Throws<FpgaDataBrokenException>(() => Load(Frame(1, 0, 0), broken));

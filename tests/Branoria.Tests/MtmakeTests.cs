@@ -74,7 +74,7 @@ namespace Branoria.Tests
         [Fact]
         public void BacktraceHookIsAddedAndRemoved()
         {
-            var dir = Project("\"matisse.C.debug.showBacktraceOnReset\": true");
+            var dir = Project("\"matisse.C.debug.showBacktraceOnReset\": true, \"matisse.C.build.additionalCompileOptions\": null");
             var r = Run.Program("mtmake.exe", "", dir);
             Assert.True(r.ExitCode == 0, r.ToString());
             Assert.Contains("__reset_vector();", Read(dir, "out/__stack_chk.c"));
@@ -92,7 +92,8 @@ namespace Branoria.Tests
         public void LtoBuildLinksLibrariesAndDropsUnusedSections()
         {
             var dir = Project("\"matisse.C.build.enableLto\": true, \"matisse.C.build.removeUnusedFunctions\": true,"
-                + " \"matisse.C.build.libraryPath\": [\"libs\"], \"matisse.C.build.libraryFiles\": [\"libtwice.a\"]");
+                + " \"matisse.C.build.libraryPath\": [\"libs\"], \"matisse.C.build.libraryFiles\": [\"libtwice.a\"],"
+                + " \"matisse.C.build.additionalCompileOptions\": null, \"matisse.C.build.additionalLinkerOptions\": null");
             // A multiplication that the compiler cannot fold: llc must build for the CPU with the multiplier.
             File.WriteAllText(Path.Combine(dir, "src/add.c"), "#include \"add.h\"\nvolatile int m = 7, n = 9;\nint add(int a, int b) { return a + b + m * n; }\n");
             var r = Run.Program("mtmake.exe", "", dir);

@@ -54,6 +54,8 @@ namespace Branoria.Tests
                 var pc = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(at, "addr=\"0x([0-9a-f]+)\"").Groups[1].Value, 16);
                 Assert.Contains($"addr=\"0x{pc + 2:x8}\"", mi.Exec("-exec-step-instruction"));
                 Assert.Contains("^done", mi.Cmd("-exec-interrupt"));
+                Assert.Matches("\\^done,threads=\\[.*\\],current-thread-id=\"1\"\\s*$", mi.Cmd("-list-thread-groups i1"));
+                Assert.Contains("^error,msg=\"lines=[]\"", mi.Cmd("-symbol-list-lines nosuch.c"));
 
                 Assert.Contains("value=\"0x0005 (5)\",type=\"int\"", mi.Cmd("-var-create - * g"));
                 Assert.Contains("^done,value=\"7\"", mi.Cmd("-var-assign var1 \"7\""));
@@ -88,9 +90,10 @@ namespace Branoria.Tests
         public void ConsoleInterpreterAnswersEveryCommand()
         {
             var r = Run.Program("sylatia.exe", "--debug-file=prog.elf --bin-file=prog --sim-mode=true --debug-port=0", Prog.Value,
-                "\np\nset foo bar\nshow endian\nshow configuration\ninfo frame\np/x (char)-1\nbogus\nkill\n");
+                "\np\nset foo bar\nset lonely\nshow endian\nshow configuration\ninfo frame\np/x (char)-1\nbogus\nkill\n");
             Assert.Contains("Flag: 0 PC: 0x0000, SP:0x8fff", r.Out);
             Assert.Contains("=cmd-param-changed,param=\"foo\",value=\"bar\"", r.Out);
+            Assert.Contains("^error,msg=\"Argument required (expression to compute).\"", r.Out);
             Assert.Contains("(currently little endian)", r.Out);
             Assert.Contains("^error,msg=\"Undefined show command: \\\"configuration\\\"", r.Out);
             Assert.Contains("~\"$1 = 0xff\\n\"", r.Out);

@@ -31,6 +31,12 @@ namespace Branoria.Tests
             r = Run.Program("mtcc.exe", "-c main.s -o asm.o", dir);
             Assert.True(r.ExitCode == 0 && File.Exists(Path.Combine(dir, "asm.o")), r.ToString());
 
+            // "-E" inside a file name does not turn on preprocessing.
+            File.Copy(Path.Combine(dir, "main.c"), Path.Combine(dir, "cut-Edge.c"));
+            r = Run.Program("mtcc.exe", "-c cut-Edge.c -o edge.o", dir);
+            Assert.True(r.ExitCode == 0, r.ToString());
+            Assert.Equal("\x7f" + "ELF", File.ReadAllText(Path.Combine(dir, "edge.o")).Substring(0, 4));
+
             File.WriteAllText(Path.Combine(dir, "m.c"), "#define TWO 2\nint x = TWO;\n");
             r = Run.Program("mtcc.exe", "-E m.c", dir);
             Assert.Contains("int x = 2;", r.Out);
