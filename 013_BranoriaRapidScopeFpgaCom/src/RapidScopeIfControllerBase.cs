@@ -117,26 +117,26 @@ namespace Branoria.RapidScope.FpgaCom
 
             // Each channel maps to its three trigger registers, CH1–CH4 in order.
             _chRegisterTable = new Dictionary<ChFlag, List<Tool2Register>>();
-            var channelHradTriggerCondition1UpdaterRegisters = new List<Tool2Register>();
-            var channelHradTriggerCondition2UpdaterRegisters = new List<Tool2Register>();
-            var channelLradTriggerCondition1UpdaterRegisters = new List<Tool2Register>();
-            var channelLradTriggerCondition2UpdaterRegisters = new List<Tool2Register>();
-            channelHradTriggerCondition1UpdaterRegisters.Add(Tool2Register.CH1_TRIG1);
-            channelHradTriggerCondition1UpdaterRegisters.Add(Tool2Register.CH1_TRIG2);
-            channelHradTriggerCondition1UpdaterRegisters.Add(Tool2Register.CH1_TRIG3);
-            channelHradTriggerCondition2UpdaterRegisters.Add(Tool2Register.CH2_TRIG1);
-            channelHradTriggerCondition2UpdaterRegisters.Add(Tool2Register.CH2_TRIG2);
-            channelHradTriggerCondition2UpdaterRegisters.Add(Tool2Register.CH2_TRIG3);
-            channelLradTriggerCondition1UpdaterRegisters.Add(Tool2Register.CH3_TRIG1);
-            channelLradTriggerCondition1UpdaterRegisters.Add(Tool2Register.CH3_TRIG2);
-            channelLradTriggerCondition1UpdaterRegisters.Add(Tool2Register.CH3_TRIG3);
-            channelLradTriggerCondition2UpdaterRegisters.Add(Tool2Register.CH4_TRIG1);
-            channelLradTriggerCondition2UpdaterRegisters.Add(Tool2Register.CH4_TRIG2);
-            channelLradTriggerCondition2UpdaterRegisters.Add(Tool2Register.CH4_TRIG3);
-            _chRegisterTable[ChFlag.Channel1] = channelHradTriggerCondition1UpdaterRegisters;
-            _chRegisterTable[ChFlag.Channel2] = channelHradTriggerCondition2UpdaterRegisters;
-            _chRegisterTable[ChFlag.Channel3] = channelLradTriggerCondition1UpdaterRegisters;
-            _chRegisterTable[ChFlag.Channel4] = channelLradTriggerCondition2UpdaterRegisters;
+            var channel1TriggerRegisters = new List<Tool2Register>();
+            var channel2TriggerRegisters = new List<Tool2Register>();
+            var channel3TriggerRegisters = new List<Tool2Register>();
+            var channel4TriggerRegisters = new List<Tool2Register>();
+            channel1TriggerRegisters.Add(Tool2Register.CH1_TRIG1);
+            channel1TriggerRegisters.Add(Tool2Register.CH1_TRIG2);
+            channel1TriggerRegisters.Add(Tool2Register.CH1_TRIG3);
+            channel2TriggerRegisters.Add(Tool2Register.CH2_TRIG1);
+            channel2TriggerRegisters.Add(Tool2Register.CH2_TRIG2);
+            channel2TriggerRegisters.Add(Tool2Register.CH2_TRIG3);
+            channel3TriggerRegisters.Add(Tool2Register.CH3_TRIG1);
+            channel3TriggerRegisters.Add(Tool2Register.CH3_TRIG2);
+            channel3TriggerRegisters.Add(Tool2Register.CH3_TRIG3);
+            channel4TriggerRegisters.Add(Tool2Register.CH4_TRIG1);
+            channel4TriggerRegisters.Add(Tool2Register.CH4_TRIG2);
+            channel4TriggerRegisters.Add(Tool2Register.CH4_TRIG3);
+            _chRegisterTable[ChFlag.Channel1] = channel1TriggerRegisters;
+            _chRegisterTable[ChFlag.Channel2] = channel2TriggerRegisters;
+            _chRegisterTable[ChFlag.Channel3] = channel3TriggerRegisters;
+            _chRegisterTable[ChFlag.Channel4] = channel4TriggerRegisters;
 
             _notifyValueCommandDirector = new CommandPacketDirector(new NotifyValueCommandPacketBuilder());
             _waitCommandDirector = new CommandPacketDirector(new WaitCommandPacketBuilder());
