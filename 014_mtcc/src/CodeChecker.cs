@@ -189,16 +189,16 @@ namespace mtcc {
                         funcTable[funcExpr.Func.Name].Add(funcExpr);
                     }
                     else if (exprMatch.Success) {
-                        var varName = exprMatch.Groups[1].Value;
-                        var valueType = exprMatch.Groups[2].Value;
+                        var opcode = exprMatch.Groups[1].Value;
+                        var operands = exprMatch.Groups[2].Value;
                         var locNum = int.Parse(exprMatch.Groups[3].Value);
                         var funcExpr = new FuncExpression(funcDef, locNum);
 
-                        var floatingPointOpsMatch = floatingPointRegex.Match(varName);
-                        var convertOpsMatch = convertOpsRegex.Match(varName);
+                        var floatingPointOpsMatch = floatingPointRegex.Match(opcode);
+                        var convertOpsMatch = convertOpsRegex.Match(opcode);
                         // The stacksave intrinsic appears in a function that allocates a
                         // variable-length array, so it serves as the marker for one.
-                        var stacksaveMatch = stacksaveRegex.Match(valueType);
+                        var stacksaveMatch = stacksaveRegex.Match(operands);
 
                         if (floatingPointOpsMatch.Success) {
                             funcExpr.IsUnsupported = true;
@@ -206,7 +206,7 @@ namespace mtcc {
                         }
                         else if (convertOpsMatch.Success) {
                             // 演算子間の型チェック
-                            if (!integerRegex.IsMatch(valueType) && floatingPointPtrRegex.IsMatch(valueType)) {
+                            if (!integerRegex.IsMatch(operands) && floatingPointPtrRegex.IsMatch(operands)) {
                                 funcExpr.IsUnsupported = true;
                                 funcExpr.Kind = UnsupportedKind.FloatingPointType;
                             }
