@@ -120,7 +120,7 @@ namespace mtcc {
             var exprRegex = new System.Text.RegularExpressions.Regex(@"^  %\S+ = (\S+) (.+) !(\d+)");
             var callRegex = new System.Text.RegularExpressions.Regex(@"call.+@[^ ()]+\((.+)\).+!(\d+)");
             var stacksaveRegex = new System.Text.RegularExpressions.Regex(@"@llvm.stacksave\(\)");
-            var floatingPointRegex = new System.Text.RegularExpressions.Regex(@"fneg|fadd|fsub|fmul|fdiv|frem|fptrunc|fpext|fptoui|fptosi|uitofp|sitoup|fcmp");
+            var floatingPointRegex = new System.Text.RegularExpressions.Regex(@"fneg|fadd|fsub|fmul|fdiv|frem|fptrunc|fpext|fptoui|fptosi|uitofp|sitofp|fcmp");
             var convertOpsRegex = new System.Text.RegularExpressions.Regex(@"inttoptr|bitcast|sext|zext");
             var integerRegex = new System.Text.RegularExpressions.Regex(@"i64\*|i64");
             var floatingPointPtrRegex = new System.Text.RegularExpressions.Regex(@"float\*");
