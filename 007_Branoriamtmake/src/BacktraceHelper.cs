@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 
 namespace Branoria.mtmake {
@@ -11,9 +10,6 @@ namespace Branoria.mtmake {
     /// makes __stack_chk_fail call __reset_vector, so a corrupted stack guard resets the device.
     /// </summary>
     public static void EnableBacktrace(BuildSettings settings) {
-      if (settings.AdditionalCompileOptions == null) {
-        settings.AdditionalCompileOptions = new List<string>();
-      }
       settings.AdditionalCompileOptions.Add(StackCheckCompileOption);
       var file = GetStackCheckSourceFilePath(settings);
       GenerateStackCheckFile(file);

@@ -489,12 +489,13 @@ namespace Branoria.mtmake
         }
 
         /// <summary>
-        /// Quotes each extra compile option. Options already in quotes are kept as they are.
+        /// Quotes each extra compile option. Options already in quotes are kept as they are. A
+        /// missing list becomes an empty one, so the backtrace hook can add to it.
         /// </summary>
         protected static void ComplementSettings(BuildSettings settings)
         {
             if (settings.AdditionalCompileOptions == null)
-                return;
+                settings.AdditionalCompileOptions = new List<string>();
 
             settings.AdditionalCompileOptions =
                 settings.AdditionalCompileOptions
