@@ -286,6 +286,14 @@ namespace Branoria.sylatia
         }
 
         /// <summary>
+        /// Escapes backslashes and double quotes, as the value of an MI c-string requires.
+        /// </summary>
+        public static string EscapeMiString(string str)
+        {
+            return str.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        }
+
+        /// <summary>
         /// Strips one pair of surrounding double quotes; any other path is returned unchanged.
         /// </summary>
         public static string UnquotePath(string path)

@@ -33,8 +33,7 @@ namespace Branoria.sylatia.Commands.Console
             // sees the new value first. Backslashes and double quotes in the value are escaped, as
             // an MI c-string requires.
             commandResponseQueue.Add(
-                string.Format(@"=cmd-param-changed,param=""{0}"",value=""{1}""", firstArg,
-                    secondArg.Replace("\\", "\\\\").Replace("\"", "\\\"")));
+                string.Format(@"=cmd-param-changed,param=""{0}"",value=""{1}""", firstArg, Util.EscapeMiString(secondArg)));
             this.AddDoneResponse(tokenNum, commandResponseQueue);
         }
     }

@@ -43,7 +43,7 @@ namespace Branoria.sylatia.Commands.Mi
             context.Environment["args"] = BackReference[1];
             // The value goes between quotes with backslashes and double quotes escaped, as an MI
             // c-string requires.
-            commandResponseQueue.Add(String.Format(@"=cmd-param-changed,param=""args"",value=""{0}""", BackReference[1].Replace("\\", "\\\\").Replace("\"", "\\\"")));
+            commandResponseQueue.Add(String.Format(@"=cmd-param-changed,param=""args"",value=""{0}""", Util.EscapeMiString(BackReference[1])));
             // The cmd-param-changed notification is queued before done, so the client sees the
             // change first.
             AddDoneResponse(tokenNum, commandResponseQueue);
