@@ -238,12 +238,18 @@ namespace Branoria.Tests
 
             var bits = Call<List<byte>>(c, "MoveBitField", 4, 11, 0, 16, 0xABu);
             Assert.Equal(new byte[] { 0xB1, 0x7A }, Call<List<byte>>(c, "GetMaskedRegisterList", 4, 11, pmode, bits, 0, 16));
+            var cleared = Call<List<byte>>(c, "MoveBitField", 4, 19, 0, 24, 0u);
+            Assert.Equal(new byte[] { 0x0F, 0x00, 0xF0 }, Call<List<byte>>(c, "GetMaskedRegisterList", 4, 19, new List<byte> { 0xFF, 0xFF, 0xFF }, cleared, 0, 24));
             Assert.Equal("0x1234", Call<string>(c, "ConvertRegisterValue2Text", new List<byte> { 0x34, 0x12 }));
             Assert.Equal("0x0A", Call<string>(c, "ConvertFieldValue2Text", 0xAu, 8, "read-write"));
 
             var field = new ColumnNode("HIGH", 4, "[7:4]", 0x9600, "", "read-write", 0u, "0x0");
             Assert.Equal("A", Call<string>(c, "CheckWritedTextBoxValue", "0xA", field));
             Assert.Throws<OverflowException>(() => Call<string>(c, "CheckWritedTextBoxValue", "0x1F", field));
+            var tenBits = new ColumnNode("TEN", 10, "[9:0]", 0x9600, "", "read-write", 0u, "0x000");
+            Assert.Equal("3FF", Call<string>(c, "CheckWritedTextBoxValue", "0x3FF", tenBits));
+            Assert.Equal("0005", Call<string>(c, "CheckWritedTextBoxValue", "0005", tenBits));
+            Assert.ThrowsAny<ArgumentException>(() => Call<string>(c, "CheckWritedTextBoxValue", "", tenBits));
             Assert.Equal("05", Call<string>(c, "CheckWritedTextBoxValue", "5", new ColumnNode("PDATA", 8, "", 0x9600, "", WriteOrder.FieldByteOnly, "read-write", null, "")));
 
             var texts = new List<string> { "0", "1", "3" };
@@ -251,6 +257,9 @@ namespace Branoria.Tests
             c.GetType().GetMethod("AddIsDefaultValueList").Invoke(c, new object[] { texts, values, "RSV", "Reserved", 2 });
             Assert.Equal(new uint[] { 0, 1, 2, 3 }, values);
             Assert.Equal("2:RSV=Reserved", texts[2]);
+            var defaultFirst = new List<uint>();
+            c.GetType().GetMethod("AddIsDefaultValueList").Invoke(c, new object[] { new List<string>(), defaultFirst, "RSV", "Reserved", 2 });
+            Assert.Equal(new uint[] { 3 }, defaultFirst);
         }
 
         [Fact]

@@ -513,7 +513,7 @@ namespace Branoria.ControlWindow
             /// Bit range maximum value: 2^n-1 (n: field size) ex: n = 4bit → 15(2^4-1)
             /// </summary>
             uint bitRangeMax = GetBitRangeMaxValue(size);
-            if (enumeratedValueList.Max() < bitRangeMax)
+            if (enumeratedValueList.DefaultIfEmpty().Max() < bitRangeMax)
             {
                 enumeratedValueList.Add(bitRangeMax);
                 comboBoxList.Add(string.Format("{0:X}:{1}={2}", bitRangeMax, name, description));
@@ -1198,13 +1198,14 @@ namespace Branoria.ControlWindow
                 registerValueText = registerValueText.Replace(HEX_LABEL_0x, "");
                 registerValueText = registerValueText.Replace(HEX_LABEL_0X, "");
             }
-            string[] splittedTextBoxValues = MySplit(registerValueText, 2);
+            // Leading zero digits need no bits, so the count starts at the first significant digit.
+            string significantText = Regex.Replace(registerValueText, "^0+(?=.)", "");
 
             /// <summary>
-            /// The number of bits needed for the entered value.
+            /// The number of bits needed for the entered value. Empty text fails to convert.
             /// </summary>
-            int values = (splittedTextBoxValues.Count() - 1) * 8 + this.CntBitSize(Convert.ToByte(
-                splittedTextBoxValues[splittedTextBoxValues.Count() - 1], 16)
+            int values = (significantText.Length - 1) * 4 + this.CntBitSize(Convert.ToByte(
+                significantText.Substring(0, Math.Min(1, significantText.Length)), 16)
             );
             int threshold = node.Size;
             //decide range with value comparison;
@@ -2077,7 +2078,6 @@ namespace Branoria.ControlWindow
             int registerMin = minBit % 8, registerMax;
             while (end - start > 8)
             {
-                registerMin = minBit % 8;
                 registerMax = 7;
                 bitMaskList.Add(this.GetByteFromBitArray(MakeMask(registerMin, registerMax)));
                 registerMin = 0;
