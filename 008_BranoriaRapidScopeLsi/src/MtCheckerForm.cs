@@ -41,8 +41,8 @@ namespace Branoria.RapidScope.Lsi
 
         InterfaceType _interfaceType;
 
-        readonly Dictionary<BuiltinSpecialApiId, ResponseData?> _specialResponseTable = new Dictionary<BuiltinSpecialApiId, ResponseData?>();
-        // Written by the client's receiving thread while a waiting task reads it.
+        // Both response tables are written by the client's receiving thread while a waiting task reads them.
+        readonly ConcurrentDictionary<BuiltinSpecialApiId, ResponseData?> _specialResponseTable = new ConcurrentDictionary<BuiltinSpecialApiId, ResponseData?>();
         readonly ConcurrentDictionary<BuiltinSingleApiId, ResponseData?> _singleResponseTable = new ConcurrentDictionary<BuiltinSingleApiId, ResponseData?>();
         bool _isInitializeDone = false;
         readonly Dictionary<BuiltinSingleApiId, int> _stringArgPosition = new Dictionary<BuiltinSingleApiId, int>() {
@@ -347,8 +347,9 @@ namespace Branoria.RapidScope.Lsi
 
                 _builtinApiAccessor.ReadSpInitial(Node.CommonApi, Node.CommonApi);
                 response = WaitForSingleApiResponse(BuiltinSingleApiId.READ_SP_INITIAL).Result;
-                // This read waits on the response with no null check, unlike the other reads.
-                spInitialTextBox.Text =$"0x{response.Value.Data:X04}";
+                if (response != null) {
+                    spInitialTextBox.Text =$"0x{response.Value.Data:X04}";
+                }
             }
         }
 
@@ -685,7 +686,7 @@ namespace Branoria.RapidScope.Lsi
                     // The entry is removed once it is read, so a later call with the same id waits
                     // for a fresh response and does not reuse this one.
                     response = _specialResponseTable[apiId].Value;
-                    _specialResponseTable.Remove(apiId);
+                    _specialResponseTable.TryRemove(apiId, out _);
                 }
                 else
                 {
