@@ -47,16 +47,18 @@ namespace Branoria.sylatia
             var reverse = Enumerable.Reverse(this);
             var offsetTotal = 0u;
             var index = 0;
-            // Skips pieces until their summed sizes reach the member offset; if no sum hits it
-            // exactly, index ends past the last piece and ElementAt throws.
+            // Skips pieces until the one that holds the member offset. A described piece spans
+            // PieceSize bytes; an optimized-out one is not marked pieced and spans its Size.
             for (index = 0; index < reverse.Count(); index++)
             {
-                if (targetOffset == offsetTotal)
+                var piece = reverse.ElementAt(index);
+                var pieceSize = piece.IsPieced ? piece.PieceSize : piece.Size;
+                if (targetOffset < offsetTotal + pieceSize)
                 {
                     break;
                 }
 
-                offsetTotal += reverse.ElementAt(index).Size;
+                offsetTotal += pieceSize;
 
             }
             var expr = reverse.ElementAt(index);
@@ -99,6 +101,8 @@ namespace Branoria.sylatia
                 expr2.Value |= temp.Value << (int)byteCount * 8;
                 byteCount += temp.PieceSize;
             }
+            // A member that starts inside its piece drops the piece's bytes below it.
+            expr2.Value >>= (int)(targetOffset - offsetTotal) * 8;
             return expr2;
         }
 

@@ -256,6 +256,9 @@ namespace Branoria.Tests
             Assert.Equal(0xffffff, Eval("DW_OP_consts -8", "DW_OP_consts 40", "DW_OP_shr", "DW_OP_stack_value"));
             Assert.Equal(6, Eval("DW_OP_lit9", "DW_OP_lit3", "DW_OP_minus", "DW_OP_lit2", "DW_OP_mul", "DW_OP_lit2", "DW_OP_div", "DW_OP_stack_value"));
             Assert.Equal(0x8000, Eval("DW_OP_addr 0x8000"));
+            var member = new Variable(0, null, null, "b", "b", null, null, 0) { TypeDie = new DebugInfoDIE { Size = 1 }, Parent = v };
+            var pieces = new DwarfExpression(new[] { "DW_OP_constu 0x56", "DW_OP_piece 0x1", "DW_OP_constu 0x1234", "DW_OP_piece 0x2" });
+            Assert.Equal(0x12, pieces.EvaluateExpression(member, new DebugInfoDIE { MemberOffset = 2 }));
         }
 
         [Fact]
