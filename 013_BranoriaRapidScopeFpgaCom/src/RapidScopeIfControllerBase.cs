@@ -299,8 +299,8 @@ namespace Branoria.RapidScope.FpgaCom
         private void CommunicationLoopCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Exceptions of the three kinds caught in CommunicationLoop end the loop normally and
-            // give a null Error. Only other unhandled exceptions reach the code below.
-            if (e.Error == null) return;
+            // give a null Error, so they are told apart by the fatal flag they set.
+            if (e.Error == null && !_fatalError) return;
 
             if (_fatalError)
             {
