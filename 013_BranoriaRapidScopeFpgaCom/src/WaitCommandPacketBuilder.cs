@@ -32,7 +32,7 @@ namespace Branoria.RapidScope.FpgaCom
             };
 
             // The trailing no-data write follows the wait command in the same batch.
-            var nodataCommand = base.CreateWriteValueBatchCommand(Command2.NODATA, 1);
+            var nodataCommand = base.CreateWriteValueBatchCommand(Command2.NODATA, 0);
 
             packet.BatchCommands = new BatchCommand[2] { ctrlreg112Command, nodataCommand };
         }
