@@ -315,11 +315,11 @@ namespace Branoria.MtProxy.Server
 
 			try
 			{
-				// Streams results until the producer closes the queue. Take blocks this thread
-				// while no result is ready.
-				while (streamApiResultQueue.WriteClosed == false)
+				// Streams results until the producer has closed the queue and it is drained. The
+				// enumeration blocks this thread while no result is ready.
+				foreach (IStreamResult result in streamApiResultQueue.GetConsumingEnumerable())
 				{
-					byte[] buffer = streamApiResultQueue.Take().ToByteArray();
+					byte[] buffer = result.ToByteArray();
 					await WriteStreamAsync(stream, buffer, 0, buffer.Length).ConfigureAwait(false);
 				}
 			}
