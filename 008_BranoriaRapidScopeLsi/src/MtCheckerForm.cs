@@ -1009,7 +1009,7 @@ namespace Branoria.RapidScope.Lsi
                 uint msecTimeout = 100;
                 // Calls whose two node arguments are both CommonApi wait up to 1000*1000 polling
                 // passes. All other calls wait 100.
-                if (5 < args.Count() && args[3] == (uint)Node.CommonApi && args[4] == (uint)Node.CommonApi)
+                if (4 < args.Count() && args[3] == (uint)Node.CommonApi && args[4] == (uint)Node.CommonApi)
                 {
                     msecTimeout = 1000 * 1000;
                 }
